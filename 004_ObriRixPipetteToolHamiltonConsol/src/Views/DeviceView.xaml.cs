@@ -1,0 +1,19 @@
+using ObriRix.PipetteTool.HamiltonConsole.ViewModels;
+using System.Windows.Controls;
+
+namespace ObriRix.PipetteTool.HamiltonConsole.Views
+{
+    /// <summary>
+    /// Interaction logic for DeviceView.xaml
+    /// </summary>
+    public partial class DeviceView : UserControl
+    {
+        public DeviceView()
+        {
+            InitializeComponent();
+
+            var vml = new ViewModelLocator();
+            this.DataContext = vml.DeviceVM;
+        }
+    }
+}
