@@ -2,9 +2,10 @@
  * Builds a Hamilton PSD command string: each call appends one letter code and, where it has one, a
  * number to the inherited CommandBuilder, then returns this so calls chain in the order they
  * should run. The volume overloads turn a volume into steps with VolumeStepRatio and then pass the
- * result to the matching step method. Loop builds its body in a separate builder and wraps it in
- * g…G before copying it in. Nothing is sent from here. ExecuteCommand only appends the run letter,
- * and the caller reads the finished text from CommandBuilder or GetByteArray.
+ * result to the matching step method. Loop builds its body in a separate builder with the same
+ * ratio and wraps it in g…G before copying it in. Nothing is sent from here. ExecuteCommand only
+ * appends the run letter, and the caller reads the finished text from CommandBuilder or
+ * GetByteArray.
  */
 using ObriRix.IoTDevice.Client.Hamilton.PSD;
 using ObriRix.IoTDevice.Extensions;
@@ -236,10 +237,9 @@ namespace ObriRix.IoTDevice.Builder
         /// <exception cref="ArgumentException"></exception>
         public IHamiltonPSDCMDBuilder Loop(Func<IHamiltonPSDCMDBuilder, IHamiltonPSDCMDBuilder> expression, uint? loopTimes = null)
         {
-            // The body builder is created with the default arguments. Any *Vol call inside the
-            // loop body therefore converts with ratio 0.6 rather than this instance's
-            // VolumeStepRatio.
-            var expCmd = expression(new HamiltonPSDCMDBuilder());
+            // The body builder takes this instance's id and VolumeStepRatio, so *Vol calls inside
+            // the loop body convert as they do outside it.
+            var expCmd = expression(new HamiltonPSDCMDBuilder(DeviceId, VolumeStepRatio));
             var loopCmd = expCmd.CommandBuilder;
             // Inserting at index 0 puts g before the body, and G plus the optional loop count
             // close it. A body of A100 becomes gA100G followed by whatever AppendIfHasValue writes

@@ -1,5 +1,4 @@
 using ObriRix.IoTDevice.Attributes;
-using ObriRix.IoTDevice.Model.CAN.HamiltonHelpers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

@@ -24,13 +24,14 @@ public class HamiltonPipettorResult
 
     public static bool? ActResultResolver(string resp)
     {
-        // Takes the two characters after the first "er". A reply without "er" gives null.
+        // Takes the two characters after the first "er": "00" (no error) gives true, any other
+        // code false. A reply without "er" gives null.
         Regex regex = new Regex(@"(?<=er).{2}");
         Match match = regex.Match(resp);
         if (match.Success)
         {
             var val = match.Value;
-            if (val == "1")
+            if (val == "00")
             {
                 return true;
             }

@@ -2,7 +2,7 @@
  * Repeatable numeric-parameter metadata for fields or properties, holding name, range, default,
  * ordering index and description. It enforces nothing itself.
  */
-namespace ObriRix.IoTDevice.Attributes;
+namespace ObriRix.Entities;
 
 /// <summary>
 /// 通用数值參數
