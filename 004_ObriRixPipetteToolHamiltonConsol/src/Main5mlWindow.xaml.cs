@@ -8,7 +8,6 @@ using ObriRix.PipetteTool.HamiltonConsole.ViewModels;
 using ObriRix.PipetteTool.HamiltonConsole.Views;
 using ObriRix.WpfComponents.MegaControls;
 using ObriRix.WpfComponents.Servers;
-using ObriRix.WpfInfrastructure.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -155,7 +154,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
         {
 
 
-            if (msg.ViewType == ViewType.View)
+            if (msg.ViewType == ViewType.Dialog)
             {
                 RadWindow subwindow = null;
                 if (_coreService.ServiceContainer.CanGetInstance(typeof(RadWindow), msg.ViewName))

@@ -1,7 +1,8 @@
+using LightInject;
 using ObriRix.Contract;
-using ObriRix.Contract.Abstractions;
 using ObriRix.Logger;
 using ObriRix.Logger.Loggers;
+using LogLevel = ObriRix.Logger.LogLevel;
 using ObriRix.PipetteTool.HamiltonConsole.Helpers;
 using ObriRix.PipetteTool.HamiltonConsole.Models;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.CanDevice;
@@ -19,13 +20,11 @@ using System.Xml.Linq;
 using Microsoft.Win32;
 using ObriRix.Utility.Files;
 using System.Windows;
-using ObriRix.PipetteTool.HamiltonConsole.Resource;
 using System.Windows.Threading;
 using ObriRix.Logger.Loggers.Database;
 using System.Xml.XPath;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices;
-using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.TipValidators;
 
 
 namespace ObriRix.PipetteTool.HamiltonConsole

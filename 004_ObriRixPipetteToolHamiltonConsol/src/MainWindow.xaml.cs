@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using ObriRix.Contract;
 using LightInject;
-using ObriRix.Contract.Abstractions;
 using ObriRix.Entities;
 using ObriRix.Logger;
 using ObriRix.PipetteTool.HamiltonConsole.Helpers;

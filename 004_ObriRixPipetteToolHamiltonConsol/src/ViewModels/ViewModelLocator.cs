@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using LightInject;
 using ObriRix.Contract;
 using ObriRix.Logger;
 using ObriRix.WpfInfrastructure;

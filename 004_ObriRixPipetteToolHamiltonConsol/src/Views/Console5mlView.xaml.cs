@@ -4,7 +4,6 @@ using MahApps.Metro.IconPacks;
 using ObriRix.Contract;
 using LightInject;
 using ObriRix.Entities;
-using ObriRix.PipetteTool.HamiltonConsole.Controls;
 using ObriRix.PipetteTool.HamiltonConsole.Helpers;
 using ObriRix.PipetteTool.HamiltonConsole.Models;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices;

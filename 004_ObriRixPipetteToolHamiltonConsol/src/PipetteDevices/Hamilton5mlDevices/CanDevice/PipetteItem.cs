@@ -251,7 +251,7 @@ public class PipetteItem
     /// <param name="zi">吸液结束高度  范围15200..33700 135.2mm时可吸入4mL /100um</param>
     /// <param name="df">工作电容调谐   </param>
     /// <param name="dv">dg 去风液容量</param>
-    internal string SuckFluid(uint da, uint zd = 0, uint zc = 3300, uint zh = 1520, uint zi = 8, uint df = 8000, uint dv = 20000)
+    internal string SuckFluid(uint da, uint zd = 0, uint zc = 3300, uint zh = 15200, uint zi = 8, uint df = 8000, uint dv = 20000)
     {
         //计算十进制数
         uint dec_da = (uint)(da / d_step);

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ObriRix.WpfComponents.MegaControls
+{
+    /// <summary>
+    /// 数据表格
+    /// </summary>
+    public class MegaGrid : DataGrid
+    {
+    }
+}
