@@ -2,6 +2,10 @@ using System.Reflection;
 using LightInject;
 using ObriRix.PipetteTool.HamiltonConsole;
 using ObriRix.PipetteTool.HamiltonConsole.Helpers;
+using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices;
+using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices;
+using ObriRix.PipetteTool.HamiltonConsole.ViewModels;
+using ObriRix.WpfInfrastructure.Abstractions;
 
 // The tests share the adapter stand-in and one MainService: they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,6 +32,33 @@ internal static class Program
     {
         Shared.Value.DeviceType = type;
         return Shared.Value;
+    }
+
+    /// <summary>
+    /// Loads the 1 ml pipettes once, as the device view shows them: DeviceViewModel loads while
+    /// the main service has none.
+    /// </summary>
+    internal static IList<PipetteService> Load1ml()
+    {
+        var mainService = Start(DeviceType.Type1ML);
+        if (mainService.PipetteServiceList.Count == 0)
+            WaitLoaded(new ViewModelLocator().DeviceVM);
+        return mainService.PipetteServiceList;
+    }
+
+    internal static IList<Pipette5mlService> Load5ml()
+    {
+        var mainService = Start(DeviceType.Type5ML);
+        if (mainService.Pipette5mlServiceList.Count == 0)
+            WaitLoaded(new ViewModelLocator().Device5MlVM);
+        return mainService.Pipette5mlServiceList;
+    }
+
+    private static void WaitLoaded(ViewModelBaseEx deviceViewModel)
+    {
+        var deadline = DateTime.Now.AddMinutes(1);
+        while (deviceViewModel.CallCounter > 0 && DateTime.Now < deadline)
+            Thread.Sleep(50);
     }
 
     private sealed class NoCompositionRoots : IAssemblyScanner
