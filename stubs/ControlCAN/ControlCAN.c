@@ -16,8 +16,9 @@
  * Replies are "<code>id<id:4>er00" followed by what the command reads back: actions answer the
  * prefix alone; parameter sets (GO, GC, GL, GG, GQ, GH, GV) are stored by their two-digit code and
  * read back by their query (GR, GB, GM, GE, GS, GI, GW) exactly as written, or as zeros in the
- * writer's shape; RT, RZ, QW, QT, VP read the pipette's state; QH records pressure samples and
- * answers their count after a space; QI returns the samples from li, ln of them.
+ * writer's shape; RT (tip), RZ (Z position), QW (Z and pump initialised), QT, VP read the
+ * pipette's state; QH records pressure samples and answers their count after a space; QI returns
+ * the samples from li, ln of them.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -204,7 +205,7 @@ static void run(int adapterIndex, Adapter *adapter, int id, Pipette *p)
     else if (!strncmp(command, "DI", 2)) p->pumpInit = 1;
     else if (!strncmp(command, "RT", 2)) snprintf(reply + n, size - n, "rt%d", p->tip);
     else if (!strncmp(command, "RZ", 2)) snprintf(reply + n, size - n, "rz%05d", p->z);
-    else if (!strncmp(command, "QW", 2)) snprintf(reply + n, size - n, "qw%d", p->zInit && p->pumpInit);
+    else if (!strncmp(command, "QW", 2)) snprintf(reply + n, size - n, "qw%d%d", p->zInit, p->pumpInit);
     else if (!strncmp(command, "QT", 2)) snprintf(reply + n, size - n, "rv0100sn%s%02d", adapter->serial, id);
     else if (!strncmp(command, "VP", 2)) snprintf(reply + n, size - n, "vp00");
     else if (!strncmp(command, "QH", 2)) {

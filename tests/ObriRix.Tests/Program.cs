@@ -1,5 +1,8 @@
 using System.Reflection;
+using CommunityToolkit.Mvvm.Messaging;
 using LightInject;
+using ObriRix.Entities;
+using ObriRix.Logger;
 using ObriRix.PipetteTool.HamiltonConsole;
 using ObriRix.PipetteTool.HamiltonConsole.Helpers;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices;
@@ -52,6 +55,45 @@ internal static class Program
         if (mainService.Pipette5mlServiceList.Count == 0)
             WaitLoaded(new ViewModelLocator().Device5MlVM);
         return mainService.Pipette5mlServiceList;
+    }
+
+    /// <summary>
+    /// The texts the program logs while the action runs, as the log panel receives them.
+    /// </summary>
+    internal static async Task<string> Logged(Func<Task> action)
+    {
+        var lines = new List<string>();
+        var loggerService = Shared.Value.CoreService.GetServiceInstance<LoggerService>();
+        EventHandler<LogEntity> handler = (_, entity) => { lock (lines) lines.Add(entity.Context); };
+        loggerService.BroadcastEvent += handler;
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            loggerService.BroadcastEvent -= handler;
+        }
+        return string.Join(Environment.NewLine, lines);
+    }
+
+    /// <summary>
+    /// The desktop alerts the program sends while the action runs.
+    /// </summary>
+    internal static async Task<IList<DesktopAlertMessage>> Alerts(Func<Task> action)
+    {
+        var alerts = new List<DesktopAlertMessage>();
+        var recipient = new object();
+        WeakReferenceMessenger.Default.Register<DesktopAlertMessage>(recipient, (_, message) => alerts.Add(message));
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(recipient);
+        }
+        return alerts;
     }
 
     private static void WaitLoaded(ViewModelBaseEx deviceViewModel)

@@ -109,7 +109,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices
         }
 
         /// <summary>
-        /// 排入所选移液枪的指令并解码应答；没有帧排入时(参数有误)返回各枪的提示
+        /// 排入所选移液枪的指令并解码应答(记入日志)；没有帧排入时(参数有误)返回各枪的提示
         /// </summary>
         private async Task<IDictionary<uint, string>> RunAsync(uint[] ids, Func<PipetteItem, string> command)
         {
@@ -117,7 +117,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices
             var texts = PipetteList.Where(x => ids.Contains(x.Id)).ToDictionary(x => x.Id, command);
             if (_canService.SendCanFrameList.Count == 0)
                 return texts;
-            return await _canService.DecodeResultDataAsync(ids);
+            var result = await _canService.DecodeResultDataAsync(ids);
+            Logger?.LogInformation(string.Join(",", result));
+            return result;
         }
     }
 }
