@@ -76,6 +76,47 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices
         }
 
         /// <summary>
+        /// 发送一帧：canId 为帧ID，remoteFlag 1 为远程帧
+        /// </summary>
+        public void Transmit(uint deviceType, uint deviceIndex, uint canIndex, uint canId, int remoteFlag, byte[] data)
+        {
+            var frame = new VCI_CAN_OBJ { ID = canId, RemoteFlag = (byte)remoteFlag, DataLen = (byte)Math.Min(data.Length, 8) };
+            for (var i = 0; i < frame.DataLen; i++)
+                frame.Data[i] = data[i];
+            VCI_Transmit(deviceType, deviceIndex, canIndex, ref frame, 1);
+        }
+
+        /// <summary>
+        /// 读取收到的帧并解码为 (移液枪ID, 类型 0数据/1远程/2心跳, 有效数据, 是否末包)。
+        /// 帧ID: bit10 心跳，bit5-9 发送方(移液枪ID)，bit0-4 接收方(主机为0)；
+        /// 数据帧的最后一个字节: bit7 末包，bit4-6 有效数据长度，bit0-3 包序号
+        /// </summary>
+        public List<(uint id, int mode, byte[] data, bool isFinish)> Receive(uint deviceType, uint deviceIndex, uint canIndex,
+            VCI_CAN_OBJ[] buffer)
+        {
+            var frames = new List<(uint id, int mode, byte[] data, bool isFinish)>();
+            var count = VCI_Receive(deviceType, deviceIndex, canIndex, buffer, (uint)buffer.Length, 0);
+            for (var i = 0; i < count && count <= buffer.Length; i++)
+            {
+                var received = buffer[i];
+                var id = (received.ID >> 5) & 0x1F;
+                if (received.RemoteFlag == 1)
+                    frames.Add((id, 1, Array.Empty<byte>(), false));
+                else if ((received.ID & 0x400) != 0)
+                    frames.Add((id, 2, Array.Empty<byte>(), false));
+                else
+                {
+                    var control = received.Data[7];
+                    var data = new byte[(control >> 4) & 0x07];
+                    for (var j = 0; j < data.Length; j++)
+                        data[j] = received.Data[j];
+                    frames.Add((id, 0, data, (control & 0x80) != 0));
+                }
+            }
+            return frames;
+        }
+
+        /// <summary>
         /// 读取接收缓冲区中的帧，返回帧数
         /// </summary>
         public uint VCI_Receive(uint deviceType, uint deviceIndex, uint canIndex, VCI_CAN_OBJ[] receive, uint length, int waitTime)

@@ -460,44 +460,17 @@ public partial class CanService
     /// </summary>
     public void SendData(uint canId, int remoteFlag, byte[] data)
     {
-        var frame = new VCI_CAN_OBJ { ID = canId, RemoteFlag = (byte)remoteFlag, DataLen = (byte)Math.Min(data.Length, 8) };
-        unsafe
-        {
-            for (var i = 0; i < frame.DataLen; i++)
-                frame.Data[i] = data[i];
-        }
-        _canApi.VCI_Transmit(_canDeviceTypeNum, _deviceIndex, _canPortIndex, ref frame, 1);
+        _canApi.Transmit(_canDeviceTypeNum, _deviceIndex, _canPortIndex, canId, remoteFlag, data);
     }
 
     /// <summary>
-    /// 读取适配器收到的帧并解码加入 CanResultList，有数据时返回 true。
-    /// 帧ID: bit10 心跳(Kick)，bit5-9 发送方(移液枪ID)，bit0-4 接收方(主机为0)；
-    /// 数据帧的最后一个字节: bit7 末包，bit4-6 有效数据长度，bit0-3 包序号
+    /// 读取适配器收到的帧加入 CanResultList，有数据时返回 true
     /// </summary>
     public bool ReceiveCanData()
     {
-        var count = _canApi.VCI_Receive(_canDeviceTypeNum, _deviceIndex, _canPortIndex, _receivedDataBuff, (uint)_receivedDataBuff.Length, 0);
-        if (count == 0 || count > _receivedDataBuff.Length)
-            return false;
-        for (var i = 0; i < count; i++)
-        {
-            var received = _receivedDataBuff[i];
-            var frame = new CanFrame { Id = (received.ID >> 5) & 0x1F, Data = Array.Empty<byte>() };
-            if (received.RemoteFlag == 1)
-                frame.Mode = PackageType.Remote;
-            else if ((received.ID & 0x400) != 0)
-                frame.Mode = PackageType.Kick;
-            else
-                unsafe
-                {
-                    var control = received.Data[7];
-                    frame.Data = new byte[(control >> 4) & 0x07];
-                    for (var j = 0; j < frame.Data.Length; j++)
-                        frame.Data[j] = received.Data[j];
-                    frame.IsFinish = (control & 0x80) != 0;
-                }
-            CanResultList.Add(frame);
-        }
-        return true;
+        var frames = _canApi.Receive(_canDeviceTypeNum, _deviceIndex, _canPortIndex, _receivedDataBuff);
+        foreach (var (id, mode, data, isFinish) in frames)
+            CanResultList.Add(new CanFrame { Id = id, Mode = (PackageType)mode, Data = data, IsFinish = isFinish });
+        return frames.Count > 0;
     }
 }
