@@ -63,8 +63,24 @@ namespace Telerik.Windows.Controls
         public TransitionEffects.SlideAndZoomTransition Transition { get; set; }
     }
 
+    /// <summary>
+    /// A text box bound two-way to Value; no upper limit unless Maximum is set.
+    /// </summary>
     public class RadNumericUpDown : RangeBase
     {
+        static RadNumericUpDown()
+        {
+            MaximumProperty.OverrideMetadata(typeof(RadNumericUpDown), new FrameworkPropertyMetadata(double.MaxValue));
+            var textBox = new FrameworkElementFactory(typeof(TextBox));
+            textBox.SetBinding(TextBox.TextProperty, new Binding(nameof(Value))
+            {
+                RelativeSource = RelativeSource.TemplatedParent,
+                Mode = BindingMode.TwoWay
+            });
+            TemplateProperty.OverrideMetadata(typeof(RadNumericUpDown),
+                new FrameworkPropertyMetadata(new ControlTemplate(typeof(RadNumericUpDown)) { VisualTree = textBox }));
+        }
+
         public static readonly DependencyProperty ShowButtonsProperty = DependencyProperty.Register(
             nameof(ShowButtons), typeof(bool), typeof(RadNumericUpDown), new PropertyMetadata(true));
 

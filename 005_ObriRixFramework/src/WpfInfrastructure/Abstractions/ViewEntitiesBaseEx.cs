@@ -1,3 +1,5 @@
+using ObriRix.Entities;
+
 namespace ObriRix.WpfInfrastructure.Abstractions
 {
     /// <summary>
@@ -13,8 +15,21 @@ namespace ObriRix.WpfInfrastructure.Abstractions
         protected abstract Func<T, bool> SelectFunc { get; }
     }
 
-    public class PaginationEntities<T>
+    /// <summary>
+    /// 实体列表，设置 Entities 时通知绑定
+    /// </summary>
+    public class PaginationEntities<T> : NotifierBase
     {
-        public IList<T> Entities { get; set; } = new List<T>();
+        private IList<T> _entities = new List<T>();
+
+        public IList<T> Entities
+        {
+            get => _entities;
+            set
+            {
+                _entities = value;
+                OnPropertyChanged(nameof(Entities));
+            }
+        }
     }
 }
