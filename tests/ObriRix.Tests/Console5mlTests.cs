@@ -8,7 +8,7 @@ using ObriRix.PipetteTool.HamiltonConsole.ViewModels;
 namespace ObriRix.Tests;
 
 /// <summary>
-/// Jobs 25-36: the 5 ml console's commands act on every enabled pipette (1 and 2 on the stand-in).
+/// Jobs 25-36a: the 5 ml console's commands act on every enabled pipette (1 and 2 on the stand-in).
 /// </summary>
 public class Console5mlTests
 {
@@ -44,6 +44,15 @@ public class Console5mlTests
         _console.ConsoleConfig.ZDistanceValue = 25000;
         await _console.MoveDistanceCommand.ExecuteAsync(null);
         Assert.EndsWith("rz25000", await Query("RZ"));
+    }
+
+    [Fact]
+    public async Task QueryZHeight()
+    {
+        _console.ConsoleConfig.ZDistanceValue = 21000;
+        await _console.MoveDistanceCommand.ExecuteAsync(null);
+        var log = await Program.Logged(() => _console.QreryCommand.ExecuteAsync("rz"));
+        Assert.Contains("查询Z轴高度位置反馈:[1, RZid0001er00rz21000],[2, RZid0002er00rz21000]", log);
     }
 
     [Fact]

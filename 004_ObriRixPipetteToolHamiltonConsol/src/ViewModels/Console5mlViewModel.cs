@@ -7,10 +7,12 @@ using ObriRix.PipetteTool.HamiltonConsole.Models;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices;
 using ObriRix.Utility.Files;
+using ObriRix.Utility.TextString;
 using ObriRix.WpfInfrastructure.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -539,6 +541,16 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
 
         private async Task OnQrery(string args)
         {
+            var queryParameter = (QueryParameter)Enum.Parse(typeof(QueryParameter), args, true);
+            var cmdName = new AttributeHelper().GetAttributeOfType<DescriptionAttribute>(queryParameter).Description;
+            Logger.LogInformation(cmdName);
+            foreach (var pipetteService in mainService.Pipette5mlServiceList)
+            {
+                var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, cmdName);
+                if (idArray.Length == 0) continue;
+                var resultdict = await pipetteService.ReadParameter(queryParameter, idArray);
+                Logger.LogInformation($"{cmdName}反馈:" + string.Join(",", resultdict));
+            }
         }
 
         (string, uint[]) GetIdArray(uint deviceId, string logTitle = "")

@@ -81,6 +81,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices
         public Task<IDictionary<uint, string>> DrainageFluid(uint da, uint height, uint[] ids) =>
             RunAsync(ids, x => x.DrainageFluid(da, za: height / 10));
 
+        public Task<IDictionary<uint, string>> ReadParameter(QueryParameter queryParameter, uint[] ids) =>
+            RunAsync(ids, x => x.ReadParameter(queryParameter));
+
         /// <summary>
         /// 开启压力记录(QH)
         /// </summary>
