@@ -54,8 +54,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             {
                 var sender = logEntity.Sender;
                 if (!sender.Contains("Pipette") && !sender.Contains("ConsoleView")
-                      && !sender.Contains("DeviceView") && !sender.Contains("DeviceItem")&&!sender.Contains("Main5mlWindow")) return;
-                if (!sender.Contains("Console5mlView") && !sender.Contains("Device5mlView")
+                      && !sender.Contains("DeviceView") && !sender.Contains("DeviceItem")&&!sender.Contains("Main5mlWindow")
+                    && !sender.Contains("Console5mlView") && !sender.Contains("Device5mlView")
                     && !sender.Contains("Device5mlView") && !sender.Contains("Main5mlWindow")) return;
                 if (sender.Contains("MainWindowExtensions")) return;
                 var msg =
@@ -64,7 +64,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 LoggerService loggerService = _coreService.GetServiceInstance<LoggerService>();
 
                 if (CanClose)
-                    loggerService.BroadcastEvent += LoggerServiceOnBroadcastEvent;
+                    LoggerServiceOnBroadcastEvent(loggerService, logEntity);
                 else
                     this.Dispatcher.Invoke(() => { txtLog.Show(logEntity); });
                 txtLog.LoggerService = loggerService;
@@ -82,8 +82,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 InitializeComponent();
                 DataContext = new ViewModelLocator().Main5mlWM;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _coreService.Logger.LogException(ex, "窗口初始化失败");
+                throw;
             }
             if (coreService != null)
             {
@@ -140,8 +142,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole
 
 
 
-            if (!WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(this.GetType(), "Hamilton5mlConsole"))
-                WeakReferenceMessenger.Default.Register<ShowViewMessage, string>(this.GetType(),
+            if (!WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(this, "Hamilton5mlConsole"))
+                WeakReferenceMessenger.Default.Register<ShowViewMessage, string>(this,
                     "Hamilton5mlConsole", OnShowView);
 
             if (MainService.Instance.DeviceType == DeviceType.Type1ML)

@@ -47,17 +47,15 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             {
                 var sender = logEntity.Sender;
                 if (sender.Contains("Pipette") == false && sender.Contains("ConsoleView") == false && sender.Contains("DeviceView") == false
-                    && sender.Contains("DeviceItem") == false && sender.Contains("MainWindow") == false)
-                    return;
-
-                if (sender.Contains("Console5mlView") == false && sender.Contains("Device5mlView") == false && sender.Contains("Device5mlView") == false
+                    && sender.Contains("DeviceItem") == false && sender.Contains("MainWindow") == false
+                    && sender.Contains("Console5mlView") == false && sender.Contains("Device5mlView") == false && sender.Contains("Device5mlView") == false
                     && sender.Contains("MainWindow") == false)
                     return;
                 if (sender.Contains("MainWindowExtensions")) return;
                 var para = $"[{logEntity.Crtime:HH:mm:ss.fff}][{logEntity.Level}]: {logEntity.Context}";
                 var s = _coreService.GetServiceInstance<LoggerService>();
                 if (CanClose)
-                    s.BroadcastEvent += LoggerServiceOnBroadcastEvent;
+                    LoggerServiceOnBroadcastEvent(s, logEntity);
                 else
                     this.Dispatcher.Invoke(() =>
                     {
@@ -80,9 +78,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole
 
                 DataContext = new ViewModelLocator().MainWM;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _coreService.Logger.LogException(ex, "窗口初始化失败");
+                throw;
            }
 
             if (coreService != null)
@@ -127,9 +126,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             Header += $" v{v.Major}.{v.Minor}.{v.Build}";
             this._coreService.Logger.LogInformation("此HamiltonTool移液枪调试工具由示例公司自主开发，仅供内部员工使用。Bug反馈：feedback@tools.example");
-            var registered = WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(GetType(), "HamiltonConsole");
+            var registered = WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(this, "HamiltonConsole");
             if (!registered)
-                WeakReferenceMessenger.Default.Register<ShowViewMessage, string>(GetType(), "HamiltonConsole", OnShowView);
+                WeakReferenceMessenger.Default.Register<ShowViewMessage, string>(this, "HamiltonConsole", OnShowView);
             if (MainService.Instance.DeviceType == DeviceType.Type1ML)
                 viewContainer.Content = new ConsoleView();
             else

@@ -127,6 +127,12 @@ public class Console5mlTests
         Assert.StartsWith("{\"CmdCode\":\"MH\",", _console.DrainageJson);
         Assert.Contains("分液反馈:[1, MHid0001er00],[2, MHid0002er00]", log);
         Assert.Contains("cmd:MHdb000022dd100za33700zb33700ze00000", log);
+
+        // db is checked in steps: 6000 is 134194 steps, past the 125400 limit.
+        _console.DrainageParamEntities.Single(x => x.Name == "db").Value = 6000;
+        log = await Program.Logged(() => _console.DrainageFluidV2Command.ExecuteAsync(null));
+        Assert.Contains("db 参数有误，当前值为：134194", log);
+        Assert.DoesNotContain("MHid0001", log);
     }
 
     [Fact]

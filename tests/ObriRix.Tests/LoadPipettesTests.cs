@@ -23,6 +23,13 @@ public class LoadPipettesTests
         var console = new ViewModelLocator().ConsoleVM;
         new ViewModelLocator().DeviceVM.DeviceSelectedChangedCommand.Execute(null);
         Assert.Equal(new uint[] { 1, 2 }, console.PipetteList.Select(x => x.Id));
+
+        // A second console view model (a host's own container) is refreshed too.
+        var second = new ConsoleViewModel();
+        second.Initialize(Program.Start(DeviceType.Type1ML).CoreService, "");
+        second.PipetteList = [];
+        new ViewModelLocator().DeviceVM.DeviceSelectedChangedCommand.Execute(null);
+        Assert.Equal(new uint[] { 1, 2 }, second.PipetteList.Select(x => x.Id));
     }
 
     [Fact]

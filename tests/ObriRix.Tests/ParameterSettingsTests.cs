@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using ObriRix.Entities;
+using ObriRix.PipetteTool.HamiltonConsole.Helpers;
 using ObriRix.PipetteTool.HamiltonConsole.Models;
 using ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices;
 using ObriRix.PipetteTool.HamiltonConsole.ViewModels;
@@ -81,6 +82,19 @@ public class ParameterSettingsTests
     }
 
     [Fact]
+    public async Task ShortThresholdRepliesAreSkipped()
+    {
+        var pipette = _settings.SelectedPipette;
+        await pipette.QueryCommandAsync(new LiquidConfig { Code = 6, Filtered = 1, SuckSpeed = 2500, DrainageSpeed = 3000, FlowRateTransportVolume = 120 }.GetCommandLine());
+        await pipette.QueryCommandAsync("GQgv06vv0100 0200");
+        await pipette.QueryCommandAsync("GVgp06ww0100");
+
+        _settings.LiquidConfig = new LiquidConfig { Code = 6 };
+        var alerts = await Program.Alerts(() => _settings.ReadParameterCommand.ExecuteAsync("LQ"));
+        Assert.Equal("读取液体参数，成功", alerts.Last().Content);
+    }
+
+    [Fact]
     public async Task UnsetLiquidIsReported()
     {
         _settings.LiquidConfig = new LiquidConfig { Code = 9 };
@@ -104,5 +118,11 @@ public class ParameterSettingsTests
         _settings.PlatformConfig = new PlatformConfig { Code = 7 };
         await _settings.ReadParameterCommand.ExecuteAsync("GO");
         Assert.Equal((11, 22, 33), (_settings.PlatformConfig.Te, _settings.PlatformConfig.Tm, _settings.PlatformConfig.Tr));
+
+        // A command line of several frames to a pipette that doesn't answer ends at the timeout.
+        var absent = new PipetteService();
+        await absent.Initialize(Program.Start(DeviceType.Type1ML).CoreService, new PipetteServiceConfig { Name = "absent", IdList = [9], Timeout = TimeSpan.FromSeconds(5) });
+        var reply = await absent.PipetteList[0].QueryCommandAsync("GOgo07te0011tm0022tr0033", millisecondsTimeout: 1000).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("Timeout", reply[9]);
     }
 }

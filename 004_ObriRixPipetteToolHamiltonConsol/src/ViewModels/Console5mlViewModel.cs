@@ -142,7 +142,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
 
 
 
-            WeakReferenceMessenger.Default.Register<NotifierMessage5ml>(GetType(), (rep, msg) =>
+            WeakReferenceMessenger.Default.Register<NotifierMessage5ml>(this, (rep, msg) =>
             {
                 if (msg.Token == "Device5mlSelectedChanged")
                 {

@@ -116,7 +116,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             DrainageFluidCommand = new AsyncRelayCommand(OnDrainageFluid);
             TransferRightCommand = new RelayCommand(OnTransferRight);
             ReadParameterCommand = new AsyncRelayCommand<string>(OnReadParameter);
-            WeakReferenceMessenger.Default.Register<NotifierMessage1ml>(this.GetType(), (rep, msg) =>
+            WeakReferenceMessenger.Default.Register<NotifierMessage1ml>(this, (rep, msg) =>
             {
                 if (msg.Token == "DeviceSelectedChanged")
                     OnRefreshSelectedDeviceList();

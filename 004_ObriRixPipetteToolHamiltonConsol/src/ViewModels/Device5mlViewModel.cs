@@ -35,9 +35,19 @@ public class Device5mlViewModel : ViewEntitiesBaseEx<Pipette5mlService>
     private async void LoadSerialNumberList()
     {
         IncrementCallCounter("正在加载移液枪..");
-        PaginationEntities.Entities = await mainService.OnReLoadSerialNumberList5ml();
-        OnDeviceSelectedChanged();
-        DecrementCallCounter();
+        try
+        {
+            PaginationEntities.Entities = await mainService.OnReLoadSerialNumberList5ml();
+            OnDeviceSelectedChanged();
+        }
+        catch (Exception ex)
+        {
+            Logger.LogException(ex, "加载移液枪失败");
+        }
+        finally
+        {
+            DecrementCallCounter();
+        }
     }
 
     public RelayCommand DeviceSelectedChangedCommand { get; set; }

@@ -224,7 +224,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
 
 
 
-        WeakReferenceMessenger.Default.Register<object, NotifierMessage1ml>(this.GetType(), (rep, msg) =>
+        WeakReferenceMessenger.Default.Register<object, NotifierMessage1ml>(this, (rep, msg) =>
         {
             if (msg.Token == "DeviceSelectedChanged")
             {
@@ -356,7 +356,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
 
                 Logger.LogInformation("吸液阈值读取:" + string.Join(",", resluList1));
 
-                var okk = resluList.Where((x, index) => index % 4 == 3).All(x => new[] { "0", "1" }.Contains(x));
+                var okk = resluList.Count >= 35 && resluList.Where((x, index) => index % 4 == 3).All(x => new[] { "0", "1" }.Contains(x));
                 if (okk)
                 {
                     int i = 0;
@@ -479,7 +479,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                 Logger.LogInformation("分液阈值读取:" + string.Join(",", resluList1));
 
                 var errNumList = Enumerable.Range(0, resluList.Count).Where(x => x % 3 == 2).Select(x => resluList[x]).Where(x => !new[] { "0", "1" }.Contains(x)).ToList();
-                if (errNumList.Count == 0)
+                if (errNumList.Count == 0 && resluList.Count >= 26)
                 {
                     int i = 0;
                     var volume = 0;

@@ -35,9 +35,19 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         private async void LoadSerialNumberList()
         {
             IncrementCallCounter("正在加载移液枪..");
-            PaginationEntities.Entities = await mainService.OnReLoadSerialNumberList();
-            OnDeviceSelectedChanged();
-            DecrementCallCounter();
+            try
+            {
+                PaginationEntities.Entities = await mainService.OnReLoadSerialNumberList();
+                OnDeviceSelectedChanged();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, "加载移液枪失败");
+            }
+            finally
+            {
+                DecrementCallCounter();
+            }
         }
         public RelayCommand DeviceSelectedChangedCommand { get; set; }
         protected override void Register()

@@ -233,9 +233,10 @@ public partial class CanService
         if (SendCanFrameList.Any())
         {
             var failCount = 0;
-            // Distinct Index values in ascending order form the send steps, for example 0, 1, 2.
+            // Distinct Index values in ascending order form the send steps, for example 0, 1, 2;
+            // stepping ends when the timeout has passed.
             var sendIndexs = SendCanFrameList.Select(x => x.Index).Distinct().OrderBy(x => x).ToList();
-            for (var i = 0; i < sendIndexs.Count;)
+            for (var i = 0; i < sendIndexs.Count && stopwatch.ElapsedMilliseconds < millisecondsTimeout;)
             {
                 // A frame is chosen for step i only while the number of Remote replies already
                 // collected for its Id equals its Index. A frame with Index 1 goes out once
@@ -382,7 +383,7 @@ public partial class CanService
 
                     if (uncompletedCans.Any())
                     {
-                        Logger.LogDebug($"补发远程帧:{sw.ElapsedMilliseconds}ms");
+                        Logger?.LogDebug($"补发远程帧:{sw.ElapsedMilliseconds}ms");
                         SendRemoteFrame(uncompletedCans);
                     }
                 }

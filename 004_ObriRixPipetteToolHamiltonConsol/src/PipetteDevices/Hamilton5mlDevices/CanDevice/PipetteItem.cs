@@ -163,6 +163,7 @@ public class PipetteItem
                 commandLine = obj3.GetCommandLine();
                 break;
             default:
+                msg = "不存在的吸液类型 " + suckType;
                 break;
         }
         if (string.IsNullOrWhiteSpace(msg))
@@ -268,7 +269,7 @@ public class PipetteItem
             zc = zc,
             zi = dec_zi,
             df = df,
-            dv = 20000,
+            dv = dv,
             zu = 5000,
             dg = 3000
         };
@@ -309,10 +310,13 @@ public class PipetteItem
                 break;
             case 2://MHdump
                 var obj2 = System.Text.JsonHelper.FromJson<DrainageFluidByMh>(json);
-                msg = obj2.CheckValues();
                 var calcValue2 = CalcDaAndZiStepValue(obj2.db, obj2.za);
                 obj2.db = calcValue2.da;
+                msg = obj2.CheckValues();
                 commandLine = obj2.GetCommandLine();
+                break;
+            default:
+                msg = "不存在的分液类型 " + drainageType;
                 break;
         }
         if (string.IsNullOrWhiteSpace(msg))

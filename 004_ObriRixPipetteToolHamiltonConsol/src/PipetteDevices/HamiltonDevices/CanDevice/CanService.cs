@@ -244,13 +244,13 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
             Stopwatch stopwatchTimeout = Stopwatch.StartNew();
             Stopwatch stopwatch = Stopwatch.StartNew();
             // Phase one steps through the distinct Index values of the sent frames in ascending
-            // order.
+            // order, until the timeout has passed.
             if (SendCanFrameList.Any())
             {
                 var sendIndexC = 0;
                 var sendIndexs = SendCanFrameList.Select(x => x.Index).Distinct().OrderBy(x => x).ToList();
                 var i = 0;
-                while (i < sendIndexs.Count)
+                while (i < sendIndexs.Count && stopwatchTimeout.ElapsedMilliseconds < millisecondsTimeout)
                 {
                     // Keeps the frames at this step whose Remote-reply count for their Id equals
                     // their Index, meaning they are still one reply short. If none qualify, the
@@ -387,7 +387,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                             .ToArray(); // 需要补发等待这些Ip执行完成的发才发Id
                         if (resendIds.Any())
                         {
-                            Logger.LogDebug($"补发远程帧:{stopwatch.ElapsedMilliseconds}ms", LogEvent.Debug);
+                            Logger?.LogDebug($"补发远程帧:{stopwatch.ElapsedMilliseconds}ms", LogEvent.Debug);
                             SendRemoteFrame(resendIds);
                         }
                     }
