@@ -39,6 +39,7 @@ namespace ObriRix.IoTDevice
         public virtual async Task<Result> ConnectAsync()
         {
             _tcpClient?.SafeClose();
+            _tcpClient?.SafeDispose();
             this._tcpClient = new ModbusTcpMaster();
             await this._tcpClient.SetupAsync(new TouchSocketConfig()
            .SetRemoteIPHost(this.IP + ":" + this.Port)
@@ -59,6 +60,7 @@ namespace ObriRix.IoTDevice
         public virtual Result Connect()
         {
             _tcpClient?.SafeClose();
+            _tcpClient?.SafeDispose();
             this._tcpClient = new ModbusTcpMaster();
             this._tcpClient.Setup(new TouchSocketConfig()
             .SetRemoteIPHost(this.IP + ":" + this.Port));

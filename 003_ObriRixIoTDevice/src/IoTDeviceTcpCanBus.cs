@@ -27,6 +27,7 @@ namespace ObriRix.IoTDevice
         public override Result Connect()
         {
             _tcpClient?.SafeClose();
+            _tcpClient?.SafeDispose();
             this._tcpClient = new TcpClient();
             this._tcpClient.Setup(new TouchSocketConfig()
             .SetRemoteIPHost(this.IP + ":" + this.Port)
@@ -40,17 +41,16 @@ namespace ObriRix.IoTDevice
                 a.UseTcpReconnection();
             }));
 
+            // 先挂接收处理，首次连接失败后由重连插件连上时也能收到数据
+            this._tcpClient.Received += OnReceived;
             var result = this._tcpClient.TryConnect();
-            if (result.IsSuccess)
-            {
-                this._tcpClient.Received += OnReceived;
-            }
             return result;
         }
 
         public override async Task<Result> ConnectAsync()
         {
             _tcpClient?.SafeClose();
+            _tcpClient?.SafeDispose();
             this._tcpClient = new TcpClient();
             await this._tcpClient.SetupAsync(new TouchSocketConfig()
            .SetRemoteIPHost(this.IP + ":" + this.Port)
@@ -64,11 +64,8 @@ namespace ObriRix.IoTDevice
                a.UseTcpReconnection();
            }));
 
+            this._tcpClient.Received += OnReceived;
             var result = await this._tcpClient.TryConnectAsync();
-            if (result.IsSuccess)
-            {
-                this._tcpClient.Received += OnReceived;
-            }
             return result;
         }
 
@@ -78,13 +75,13 @@ namespace ObriRix.IoTDevice
             ICanFrame frame = this._resolver.UnPack(data);
 
             IEnumerable<int> sendKey = this._subscribers.Where(p => p.Value.CanIdResolver(frame)).Select(p => p.Key);
-            sendKey.ForEach(async p =>
+            foreach (var p in sendKey)
                 {
                     if (this._subscribers.TryGetValue(p, out IIoTDeviceCanClient canClient))
                     {
                         await canClient.OnCanDataReceived(frame);
                     }
-                });
+                }
         }
 
 

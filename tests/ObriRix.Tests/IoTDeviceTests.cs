@@ -31,6 +31,8 @@ public class IoTDeviceTests
         var builder = HamiltonPSDCMDBuilder.New();
         builder.InitCMD(InitValvePosition.Ignore).SwitchValveOutput(null).ExecuteCommand();
         Assert.Equal("WOR", System.Text.Encoding.ASCII.GetString(builder.GetByteArray()));
+        // Stop terminates the moves in progress; it doesn't run the buffer.
+        Assert.Equal("T", HamiltonPSDCMDBuilder.New().StopCommand().CommandBuilder.ToString());
     }
 
     [Fact]

@@ -288,7 +288,8 @@ namespace ObriRix.IoTDevice.Builder
         /// <returns></returns>
         public IHamiltonPSDCMDBuilder StopCommand(int mode = 0)
         {
-            char k = 'R';
+            // T terminates the plunger moves in progress.
+            char k = 'T';
 
             CommandBuilder.Append(k);
             return this;

@@ -230,7 +230,7 @@ namespace ObriRix.IoTDevice.Client
         {
             if (!Enumerable.Range(1, 63).Contains(channelId))
                 throw new ArgumentOutOfRangeException(nameof(channelId), "通道号必须在1-63之间");
-            if (speed != 0 && !Enumerable.Range(5, 40).Contains(speed))
+            if (speed != 0 && !Enumerable.Range(5, 36).Contains(speed))
                 throw new ArgumentOutOfRangeException(nameof(speed), "速度必须在5-40之间");
             byte funcCode = 0X00;
             List<byte> requestBuffer = new List<byte>()

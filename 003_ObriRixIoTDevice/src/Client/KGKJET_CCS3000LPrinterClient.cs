@@ -170,6 +170,11 @@ namespace ObriRix.IoTDevice.Client
                 return new IoTResult<bool>(response);
 
             ResponseResolver(response);
+            if (!response.IsSucceed || response.Message == null)
+            {
+                response.IsSucceed = false;
+                return new IoTResult<bool>(response);
+            }
 
             var isRun = response.Message!.Split(_separator)[2] == "1";
 

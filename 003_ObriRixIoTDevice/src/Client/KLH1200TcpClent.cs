@@ -65,7 +65,7 @@ public class KLH1200TcpClent : IoTDeviceTcpClient
         var results = new Dictionary<string, float>();
 
         // 有效性检查：起始功能码与长度
-        if (length < 9 || data[7] != 0x03)
+        if (length < 13 || data[7] != 0x03)
         {
             throw new InvalidOperationException("无效的响应数据");
         }
@@ -104,6 +104,8 @@ public class KLH1200TcpClent : IoTDeviceTcpClient
             // 4.6 特定传感器格式转换
             results[key] = dataIndex switch
             {
+                // 传感器异常：不是读数
+                _ when (dataByte & 0x40) != 0 => float.NaN,
                 // 温度传感器格式转换（DC4~20mA）
                 0x01 => (float)(decimal)Math.Round((decimal)(value - 4) * 80 / 16 - 20, 1),
                 // 湿度传感器格式转换（DC4~20mA）

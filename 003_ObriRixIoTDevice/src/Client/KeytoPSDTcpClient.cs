@@ -3,6 +3,7 @@ using ObriRix.IoTDevice.Builder;
 using ObriRix.IoTDevice.Enums.KeyTo;
 using ObriRix.IoTDevice.Interface;
 using ObriRix.IoTDevice.Model.Result;
+using KeytoPSDState = ObriRix.IoTDevice.Enums.KeyTo.KeytoPSDState;
 using System.Text;
 using TouchSocket.Core;
 using TouchSocket.Sockets;

@@ -3,6 +3,7 @@ using ObriRix.IoTDevice.Enums.MettlerToledo;
 using ObriRix.IoTDevice.Model.Result;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -147,7 +148,7 @@ namespace ObriRix.IoTDevice.Client
             {
                 iotResult.IsSucceed = false;
                 iotResult.Exception = ex;
-                if (ex is SocketException socketEx && socketEx.SocketErrorCode == SocketError.TimedOut)
+                if (ex is OperationCanceledException || ex is SocketException socketEx && socketEx.SocketErrorCode == SocketError.TimedOut)
                 {
                     iotResult.Message = "读取超时";
                     _tcpClient?.SafeClose();
@@ -182,20 +183,19 @@ namespace ObriRix.IoTDevice.Client
                 string unit = weightUnit == WeightUnit.Gram ? "g" : "kg";
                 string cmd = $"SNR {monitorWeight} {unit}";
 
-                result.Assignment(await SendAsync(BitHelper.GetASCIIByteArray(cmd)));
-
-
-                if (!result.IsSucceed)
-                {
-                    return result;
-                }
-
                 using var cts = new CancellationTokenSource(recvTimeoutMilliseconds ?? TimeoutMilliseconds);
                 var ct = cts.Token;
                 using (var receiver = _tcpClient.CreateReceiver())
                 {
                     receiver.CacheMode = true;
                     receiver.MaxCacheSize = 1024 * 1024;
+
+                    result.Assignment(await SendAsync(BitHelper.GetASCIIByteArray(cmd)));
+
+                    if (!result.IsSucceed)
+                    {
+                        return result;
+                    }
 
 
                     byte[] rn = Encoding.UTF8.GetBytes("\r\n");
@@ -221,7 +221,7 @@ namespace ObriRix.IoTDevice.Client
                                 }
                                 byte[] byteSpan = byteBlock.Span.Slice(index, r).ToArray();
                                 var respString = byteBlock.Span.Slice(index, r).ToString(Encoding.UTF8);
-                                if (IsEndingWithCRLF(respString))
+                                if (IsEndingWithCRLF(byteBlock.Span.Slice(index, r + rn.Length).ToString(Encoding.UTF8)))
                                 {
                                     var weightResult = WeightResolver(respString, null);
                                     if (weightResult.IsSucceed && weightResult.Value.IsSteady)
@@ -245,7 +245,7 @@ namespace ObriRix.IoTDevice.Client
                 }
 
             }
-            catch (SocketException socketEx) when (socketEx.SocketErrorCode == SocketError.TimedOut)
+            catch (Exception ex) when (ex is OperationCanceledException || ex is SocketException { SocketErrorCode: SocketError.TimedOut })
             {
                 result.IsSucceed = false;
                 result.Message = "读取超时";
@@ -396,7 +396,7 @@ namespace ObriRix.IoTDevice.Client
                 WeightUnit? unit = null;
                 if (respArray.Length >= 4)
                 {
-                    if (!double.TryParse(respArray[2], out double tmp)) throw new ArgumentException("无法解析重量: " + respArray[2]);
+                    if (!double.TryParse(respArray[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double tmp)) throw new ArgumentException("无法解析重量: " + respArray[2]);
                     weight = tmp;
 
                     unit = respArray[3].ToUpper() switch

@@ -56,7 +56,7 @@ namespace ObriRix.IoTDevice.Client
                 List<byte[]> dataItems = Enumerable.Range(0, (int)Math.Ceiling(data.Length / (double)chunkSize)).Select(i => data.Skip(i * chunkSize).Take(chunkSize).ToArray()).ToList();
                 // One timeout covers the whole exchange: the kick, every data frame and the
                 // receive loop below.
-                CancellationTokenSource cts = new CancellationTokenSource(recvTimeoutMilliseconds ?? TimeoutMilliseconds);
+                using CancellationTokenSource cts = new CancellationTokenSource(recvTimeoutMilliseconds ?? TimeoutMilliseconds);
                 CancellationToken ct = cts.Token;
                 // The kick frame must go first and succeed before any data frame is sent. A failed
                 // kick result is returned as is.
@@ -91,7 +91,7 @@ namespace ObriRix.IoTDevice.Client
                     else
                     {
                         // Replies to intermediate frames are matched only on the low 10 id bits
-                        // (receiver and sender), not on the data.
+                        // (sender and receiver swapped), not on the data.
                         if (!RemoteFrameCheck(packResult.Value, dataPack))
                         {
                             throw new Exception("未收到远程帧或者远程帧校验异常 :" + packResult.Response);
@@ -174,14 +174,14 @@ namespace ObriRix.IoTDevice.Client
         /// <exception cref="ArgumentOutOfRangeException"></exception>
         public async Task<IoTResult> InitializePipetting(int recvNodeId, int id = 0)
         {
-            if (recvNodeId < 0 || recvNodeId > 10000)
+            if (id < 0 || id > 9999)
             {
-                throw new ArgumentOutOfRangeException(nameof(recvNodeId), "ID must be between 0 and 9999.");
+                throw new ArgumentOutOfRangeException(nameof(id), "ID must be between 0 and 9999.");
             }
             string code = "DI";
             StringBuilder cmd = new StringBuilder();
             cmd.Append(code);
-            cmd.Append($"id{recvNodeId.ToString("D4")}");
+            cmd.Append($"id{id.ToString("D4")}");
             byte[] data = BitHelper.GetASCIIByteArray(cmd);
             // The "er" status code is parsed only when the transport exchange itself succeeded.
             IoTResult<byte[]> result = await SPSendAndRecvAsync(data, recvNodeId);
@@ -221,11 +221,11 @@ namespace ObriRix.IoTDevice.Client
         /// <param name="tm"></param>
         /// <param name="tr"></param>
         /// <returns></returns>
-        public async Task<IoTResult> ParameterSettings(int recvNodeId, int id = 0, int go = 0, int? te = 0, int tm = 0, int tr = 0)
+        public async Task<IoTResult> ParameterSettings(int recvNodeId, int id = 0, int go = 0, int te = 0, int tm = 0, int tr = 0)
         {
 
             ValidateParameterRange(id, 0, 9999, nameof(id));
-            ValidateParameterRange(go, 0, 9999, nameof(go));
+            ValidateParameterRange(go, 0, 99, nameof(go));
             ValidateParameterRange(te, 0, 2800, nameof(te));
             ValidateParameterRange(tm, 0, 1800, nameof(tm));
             ValidateParameterRange(tr, 0, 2800, nameof(tr));
@@ -314,28 +314,35 @@ namespace ObriRix.IoTDevice.Client
         /// <summary>
         /// ContainerQuery
         /// </summary>
+        /// <param name="recvNodeId"></param>
         /// <param name="id"></param>
         /// <param name="ge"></param>
         /// <returns></returns>
-        public async Task<IoTResult<Dictionary<string, int?>>> ContainerQuery(int id, int ge = 0)
+        public async Task<IoTResult<Dictionary<string, int?>>> ContainerQuery(int recvNodeId, int id, int ge = 0)
         {
             ValidateParameterRange(id, 0, 9999, nameof(id));
             ValidateParameterRange(ge, 0, 99, nameof(ge));
-            string code = "GO";
+            string code = "GB";
             StringBuilder cmd = new StringBuilder();
             cmd.Append(code).Append($"id{id:D4}").Append($"ge{ge:D2}");
             byte[] data = BitHelper.GetASCIIByteArray(cmd);
-            IoTResult<byte[]> reqResult = await SendAndRecvAsync(data);
+            IoTResult<byte[]> reqResult = await SPSendAndRecvAsync(data, recvNodeId);
             IoTResult<Dictionary<string, int?>> result = new(reqResult);
             if (result.IsSucceed)
             {
                 string response = BitHelper.GetASCIIString(reqResult.Value);
                 result.Value ??= new Dictionary<string, int?>();
                 result.Value.Add("id", SubstringAfterPrefixKey(response, "id", 4));
-                result.Value.Add("go", SubstringAfterPrefixKey(response, "go", 2));
-                result.Value.Add("te", SubstringAfterPrefixKey(response, "te", 4));
-                result.Value.Add("tm", SubstringAfterPrefixKey(response, "tm", 4));
-                result.Value.Add("tr", SubstringAfterPrefixKey(response, "tr", 4));
+                result.Value.Add("ge", SubstringAfterPrefixKey(response, "ge", 2));
+                result.Value.Add("cb", SubstringAfterPrefixKey(response, "cb", 3));
+                result.Value.Add("bg", SubstringAfterPrefixKey(response, "bg", 4));
+                result.Value.Add("gx", SubstringAfterPrefixKey(response, "gx", 5));
+                result.Value.Add("ce", SubstringAfterPrefixKey(response, "ce", 4));
+                result.Value.Add("ie", SubstringAfterPrefixKey(response, "ie", 4));
+                result.Value.Add("yq", SubstringAfterPrefixKey(response, "yq", 4));
+                result.Value.Add("yr", SubstringAfterPrefixKey(response, "yr", 4));
+                result.Value.Add("ch", SubstringAfterPrefixKey(response, "ch", 4));
+                result.Value.Add("ci", SubstringAfterPrefixKey(response, "ci", 4));
             }
             return result;
         }
@@ -374,7 +381,7 @@ namespace ObriRix.IoTDevice.Client
         {
             ValidateParameterRange(id, 0, 9999, nameof(id));
             ValidateParameterRange(go, 0, 99, nameof(go));
-            string code = "GT";
+            string code = "GU";
             StringBuilder cmd = new StringBuilder();
             cmd.Append(code).Append($"id{id:D4}").Append($"go{go:D2}");
             byte[] data = BitHelper.GetASCIIByteArray(cmd);
@@ -461,7 +468,7 @@ namespace ObriRix.IoTDevice.Client
             ValidateParameterRange(dn, 0, 99, nameof(dn));
             string code = "GD";
             StringBuilder cmd = new StringBuilder();
-            cmd.Append(code).Append($"id{id:D4}").Append($"ai{di:D5}").Append($"ge{ge:D2}").Append($"go{go:D2}");
+            cmd.Append(code).Append($"id{id:D4}").Append($"di{di:D5}").Append($"ge{ge:D2}").Append($"go{go:D2}");
             cmd.Append($"lq{lq:D2}").Append($"gq{gq:D1}").Append($"lb{lb:D1}").Append($"zp{zp:D4}");
             cmd.Append($"cf{cf:D4}").Append($"zm{zm:D1}").Append($"ma{ma:D5}").Append($"mb{mb:D5}").Append($"dn{dn:D2}");
             byte[] data = BitHelper.GetASCIIByteArray(cmd);
@@ -573,8 +580,7 @@ namespace ObriRix.IoTDevice.Client
         }
         private void ValidateParameterRange(int? value, int min, int max, string paramName)
         {
-            // A null value skips the check, which lets nullable parameters such as te pass through
-            // unchecked.
+            // A null value skips the check.
             if (value.HasValue && (value < min || value > max))
             {
                 throw new ArgumentOutOfRangeException(paramName, $"Parameter {paramName} must be between {min} and {max}.");
@@ -650,9 +656,9 @@ namespace ObriRix.IoTDevice.Client
             // The mask 0x3FF keeps the low 10 id bits (receiver and sender) and drops the kick
             // bit.
             ushort id = 0b1111111111;//获取最后ID
-            // The frame must be at least 8 bytes long, otherwise the range throws.
-            byte[] idFrame = checkFrame[..8];
-            ulong longValue = TouchSocketBitConverter.BigEndian.ToUInt64(idFrame, 0);
+            // The frame starts with its 4-byte big-endian id.
+            byte[] idFrame = checkFrame[..4];
+            uint longValue = TouchSocketBitConverter.BigEndian.ToUInt32(idFrame, 0);
             byte[] idByte = TouchSocketBitConverter.BigEndian.GetBytes(longValue & id);
             List < byte> byteArray = idByte.ToList();
             // The id is followed by DLC zero bytes.
@@ -663,13 +669,13 @@ namespace ObriRix.IoTDevice.Client
         private bool RemoteFrameCheck(byte[] remoteFrame,byte[] checkFrame)
         {
             ushort id = 0b1111111111;//获取最后ID
-            byte[] idFrame = remoteFrame[..8];
-            ulong idlongValue = TouchSocketBitConverter.BigEndian.ToUInt64(idFrame, 0);
-            byte[] checkIdFrame = checkFrame[..8];
-            ulong checkIdlongValue = TouchSocketBitConverter.BigEndian.ToUInt64(checkIdFrame, 0);
-            // Two frames match when the low 10 bits of their first 8 bytes, read big-endian, are
-            // equal.
-            return (idlongValue & id) == (checkIdlongValue & id);
+            byte[] idFrame = remoteFrame[..4];
+            uint idlongValue = TouchSocketBitConverter.BigEndian.ToUInt32(idFrame, 0);
+            byte[] checkIdFrame = checkFrame[..4];
+            uint checkIdlongValue = TouchSocketBitConverter.BigEndian.ToUInt32(checkIdFrame, 0);
+            // The reply comes from the frame's receiver to its sender: its 4-byte id, read
+            // big-endian, holds the sent frame's receiver and sender swapped.
+            return (idlongValue & id) == (((checkIdlongValue & 0b11111) << 5) | ((checkIdlongValue >> 5) & 0b11111));
         }
 
         private byte[] KickPacker(int receiverID)
@@ -688,17 +694,17 @@ namespace ObriRix.IoTDevice.Client
         /// <returns></returns>
         private RemoteFrameResult RemoteDataFrameResolver(byte[] dataFrame)
         {
-            // The frame must be at least 8 bytes long, otherwise the range throws.
-            byte[] idFrame = dataFrame[..8];
-            ulong longValue = TouchSocketBitConverter.BigEndian.ToUInt64(idFrame, 0);
+            // The frame starts with its 4-byte big-endian id.
+            byte[] idFrame = dataFrame[..4];
+            uint longValue = TouchSocketBitConverter.BigEndian.ToUInt32(idFrame, 0);
             byte lastByte = dataFrame.LastOrDefault();
-            int dt = lastByte & 0b11100000;
+            int dt = (lastByte >> 4) & 0b111;
             // 实际上数据帧从后往前第二个开始都是data且 长度由DLC决定
             byte[] dataByte = dataFrame[4..^1];
             return new RemoteFrameResult()
             {
                 IsKick = (longValue & 0b10000000000) != 0,
-                Sender = (int)longValue & 0b1111100000,
+                Sender = (int)(longValue >> 5) & 0b11111,
                 Receiver = (int)longValue & 0b11111,
                 Length = dt,
                 Data = dataByte,

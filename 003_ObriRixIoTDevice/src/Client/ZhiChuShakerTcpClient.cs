@@ -83,7 +83,7 @@ public class ZhiChuShakerTcpClient(string ip, int port, int timeoutMilliseconds 
                 var setCodes = respSetParams.CreateReader().ToUInt16s(EndianType.Big).ToArray();
                 double targetTemp = setCodes[0] / 10.0;
                 ushort targetRPM = setCodes[2];
-                ushort mixTemp = setCodes[18];
+                short mixTemp = (short)setCodes[18];
                 ushort mixRPM = setCodes[20];
                 ushort maxTemp = setCodes[19];
                 ushort maxRPM = setCodes[21];
@@ -94,6 +94,8 @@ public class ZhiChuShakerTcpClient(string ip, int port, int timeoutMilliseconds 
                 state.MaxTemp = maxTemp;
                 state.MaxRPM = maxRPM;
             }
+            else
+                return IoTResult.ResultResolver<ZhiChuShakerState?>(respSetParams, null);
             return IoTResult.ResultResolver(respState, state);
         }
         return IoTResult.ResultResolver<ZhiChuShakerState?>(respState, null);

@@ -42,7 +42,7 @@ namespace ObriRix.IoTDevice.Resolver
             var frame = new CanFrameBase
             {
                 FrameId = data[1..5],
-                FrameData = data[5..],
+                FrameData = data[5..(5 + (method & 0x0F))],
                 IsRemote = ((method >> 6) & 1) == 1,
                 IsExtend = ((method >> 7) & 1) == 1,
             };

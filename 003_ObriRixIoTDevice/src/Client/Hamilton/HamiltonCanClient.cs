@@ -174,7 +174,7 @@ namespace ObriRix.IoTDevice.Client.Hamilton
 
         public IDictionary<uint, string> DecodeResultData(IEnumerable<uint> idList, bool isAllResult = true, bool isKeepReceive = false, double? millisecondsTimeout = -1, CancellationToken cancellationToken = default)
         {
-            millisecondsTimeout = millisecondsTimeout <= 0 ? Timeout.TotalMilliseconds : millisecondsTimeout;
+            millisecondsTimeout = millisecondsTimeout is null or <= 0 ? Timeout.TotalMilliseconds : millisecondsTimeout;
             millisecondsTimeout = (millisecondsTimeout <= 3000 && PendingCanFrameList.Count > 0) ? 5000 : millisecondsTimeout;
 
             var sw = Stopwatch.StartNew();
@@ -185,7 +185,7 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                 #region 发送数据
                 int count1 = 0;
                 var sendIndexs = PendingCanFrameList.Select(x => x.Index).Distinct().OrderBy(x => x).ToList();
-                for (int i = 0; i < sendIndexs.Count;)
+                for (int i = 0; i < sendIndexs.Count && sw.ElapsedMilliseconds < millisecondsTimeout && !cancellationToken.IsCancellationRequested;)
                 {
                     var cfs = PendingCanFrameList.Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t => t.Id == x.Id && t.Mode == CanFrameType.Remote) == x.Index).ToList();
                     if (cfs.Count == 0)
@@ -249,7 +249,7 @@ namespace ObriRix.IoTDevice.Client.Hamilton
             var waitFinishIds = idList.ToList().Where(x => !CanResultList.Any(t => t.Id == x && t.IsFinish)).ToList();
             while (waitFinishIds.Any())
             {
-                if (sw.ElapsedMilliseconds >= 9999999999L)
+                if (sw.ElapsedMilliseconds >= millisecondsTimeout || cancellationToken.IsCancellationRequested)
                 {
                     sw.Stop();
 

@@ -203,7 +203,7 @@ namespace ObriRix.IoTDevice.Client.Hamilton
             ExecuteCommand(cmd);
             DrainageNumber++;
             DrainageNumberBySuck++;
-            UsedVolume -= vol;
+            UsedVolume -= Math.Min(vol, UsedVolume);
             return IoTResult.Success($"{Name}_分液_T{SuckNumber}_cmd:{cmd}");
         }
 

@@ -182,7 +182,9 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                     command = ma.GetCommandLine();
 
                     break;
-
+                default:
+                    errorMessage = $"不存在的吸液类型 {suckType}";
+                    break;
             }
             if (string.IsNullOrWhiteSpace(errorMessage))
             {

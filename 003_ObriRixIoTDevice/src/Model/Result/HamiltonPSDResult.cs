@@ -34,7 +34,8 @@ namespace ObriRix.IoTDevice.Model.Result
                 0x6 => "EEPROM failure – occurs when the EEPROM is faulty.",
                 //07 = Device not initialized—occurs when a syringe problem occurs.
                 //08 = Syringe not initialized. Syringe fails to initialize
-                0x7 => "Syringe not initialized – occurs when the syringe fails to initialize",
+                0x7 => "Device not initialized – occurs when the device is not initialized.",
+                0x8 => "Syringe not initialized – occurs when the syringe fails to initialize",
                 //09 = Syringe overload—occurs when the syringe encounters excessive back pressure.
                 0x9 => "Syringe overload – occurs when the syringe encounters excessive back pressure.",
                 //10 = Valve overload—occurs when the valve drive encounters excessive back pressure.

@@ -16,7 +16,7 @@ namespace ObriRix.IoTDevice.Model.Result
         public KeytoPSDResult(byte state)
         {
             State = BitHelper.CheckBitValue(state, 5) 
-                ? KeytoPSDState.idle : KeytoPSDState.busy;
+                ? Enums.KeyTo.KeytoPSDState.idle : Enums.KeyTo.KeytoPSDState.busy;
             ErrorCode = state & 0x0F;
             ErrorMsg = ErrorCode switch
             {
@@ -38,7 +38,7 @@ namespace ObriRix.IoTDevice.Model.Result
         /// <summary>
         /// 当前执行状态
         /// </summary>
-        public KeytoPSDState State { get; set; }
+        public Enums.KeyTo.KeytoPSDState State { get; set; }
         /// <summary>
         /// 是否存在错误
         /// </summary>
@@ -58,7 +58,7 @@ namespace ObriRix.IoTDevice.Model.Result
         /// <param name="result">返回消息基体</param>
         /// <param name="resultState">设置整体结果的标志状态</param>
         /// <returns></returns>
-        public IoTResult<KeytoPSDResult> SetResultInfo(IoTResult<KeytoPSDResult> result, KeytoPSDState resultState = KeytoPSDState.busy)
+        public IoTResult<KeytoPSDResult> SetResultInfo(IoTResult<KeytoPSDResult> result, Enums.KeyTo.KeytoPSDState resultState = Enums.KeyTo.KeytoPSDState.busy)
         {
             result.IsSucceed = State == resultState && !IsError;
             result.Message = ErrorMsg;

@@ -94,7 +94,7 @@ namespace ObriRix.IoTDevice.Model.Result
         /// <summary>
         /// 最小温度
         /// </summary>
-        public ushort MixTemp { get; set; }
+        public short MixTemp { get; set; }
         /// <summary>
         /// 最大温度
         /// </summary>

@@ -56,12 +56,15 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
 
         public override async Task<IoTResult> SendAndRecvAsync(CanRequest canRequest, CancellationToken? token = null)
         {
-            token ??= new CancellationTokenSource(TimeoutMilliseconds).Token;
+            using var timeoutSource = token == null ? new CancellationTokenSource(TimeoutMilliseconds) : null;
+            token ??= timeoutSource!.Token;
+            var entered = false;
 
             try
             {
                 // 声明显式等待，指定前面的命令执行完，才能开始执行这条命令
                 await _semaphore.WaitAsync(token.Value);
+                entered = true;
 
                 var dataFrames = canRequest.Frames;
 
@@ -118,8 +121,12 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
             }
             finally
             {
-                ClearBuffer();
-                _semaphore.Release();
+                // 只有拿到信号量的命令才清缓存并释放
+                if (entered)
+                {
+                    ClearBuffer();
+                    _semaphore.Release();
+                }
             }
         }
 
@@ -140,7 +147,8 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
                 if (hFrame.FrameType == CanFrameType.Kick)
                 {
                     // 收到询问帧，回复远程帧
-                    await SendRemoteFrame(new CancellationTokenSource(TimeoutMilliseconds).Token);
+                    using var kickTimeout = new CancellationTokenSource(TimeoutMilliseconds);
+                    await SendRemoteFrame(kickTimeout.Token);
                     return;
                 }
 
@@ -148,7 +156,10 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
                 if (hFrame.FrameType == CanFrameType.Data)
                 {
                     if (!hFrame.EOM)
-                        await SendRemoteFrame(new CancellationTokenSource(TimeoutMilliseconds).Token);
+                    {
+                        using var dataTimeout = new CancellationTokenSource(TimeoutMilliseconds);
+                        await SendRemoteFrame(dataTimeout.Token);
+                    }
 
                     _dataFrameCache.TryAdd(hFrame.PacketIndex, hFrame);
                 }

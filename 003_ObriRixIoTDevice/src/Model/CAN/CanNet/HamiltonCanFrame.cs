@@ -20,7 +20,7 @@ namespace ObriRix.IoTDevice.Model.CAN.CanNet
             SenderId = senderId;
             ReceiverId = receiverId;
             ValidData = data.Length > 7 ? data[..7] : data;
-            ValidLen = data.Length;
+            ValidLen = ValidData.Length;
             PacketIndex = packetIndex;
             EOM = eom;
             IsExtend = false;
