@@ -154,11 +154,12 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
         Action<PlcPoint<TStruct>> callbackAction = null)
         where TStruct : struct
     {
-        if (typeof(TStruct) == typeof(bool))
+        // 未指定功能码时按值类型取默认
+        if (funType == default && typeof(TStruct) == typeof(bool))
         {
             funType = FunType.ReadCoilStatus;
         }
-        else if (typeof(TStruct) == typeof(ushort))
+        else if (funType == default && typeof(TStruct) == typeof(ushort))
         {
             funType = FunType.ReadInputRegister;
         }
@@ -222,6 +223,8 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
                     {
                         this.Adapter.Dispose();
                         await SetConnectionAsync();
+                        // SetConnectionAsync 已启动新的扫描循环，本循环结束
+                        return;
                     }
 
                     ExceptionEvent?.Invoke(this, ex);
@@ -255,7 +258,7 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
 
         var scanListAddress = scanAddresses.Select(x => new {x.Address, x.FunType}).Distinct();
         var scanList = scanListAddress.Select(item =>
-            scanAddresses.FirstOrDefault(x => x.FunType == item.FunType && x.ScanAddress == item.Address));
+            scanAddresses.FirstOrDefault(x => x.FunType == item.FunType && x.Address == item.Address));
 
         foreach (var scanItem in scanList)
         {
@@ -265,10 +268,11 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
                 case FunType.ReadDiscreteInput:
                     var boolResult = scanItem.FunType switch
                     {
-                        FunType.ReadCoilStatus => await Master.ReadCoilsAsync(SlaveStation, scanItem.Address, 16),
-                        FunType.ReadDiscreteInput => await Master.ReadInputsAsync(SlaveStation, scanItem.Address, 16),
-                        _ => await Task.FromResult(new bool[16])
+                        FunType.ReadCoilStatus => await Master.ReadCoilsAsync(SlaveStation, scanItem.Address, 100),
+                        FunType.ReadDiscreteInput => await Master.ReadInputsAsync(SlaveStation, scanItem.Address, 100),
+                        _ => await Task.FromResult(new bool[100])
                     };
+                    resultList.Add(new PlcPoint<IList<bool>>(scanItem.Address, null, scanItem.FunType) { Value = boolResult });
 
                     foreach (var boolPoint in
                              RegistedPoints.Where(x => x.FunType == scanItem.FunType &&
@@ -286,7 +290,7 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
                                 boolPointItem.IsNewValue = record.Value != boolPointItem.Value;
                             else boolPointItem.IsNewValue = true;
 
-                            PointRecordValueDict[boolPointItem.Key] = record;
+                            PointRecordValueDict[boolPointItem.Key] = new PlcPoint<bool>(boolPointItem.Address, boolPointItem.Descr, boolPointItem.FunType) { Value = boolPointItem.Value };
                         }
                     }
 
@@ -298,11 +302,12 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
                     var ushortResult = scanItem.FunType switch
                     {
                         FunType.ReadInputRegister => await Master.ReadInputRegistersAsync(SlaveStation,
-                            scanItem.Address, 16),
+                            scanItem.Address, 100),
                         FunType.ReadHoldingRegister => await Master.ReadHoldingRegistersAsync(SlaveStation,
-                            scanItem.Address, 16),
-                        _ => await Task.FromResult(new ushort[16])
+                            scanItem.Address, 100),
+                        _ => await Task.FromResult(new ushort[100])
                     };
+                    resultList.Add(new PlcPoint<IList<ushort>>(scanItem.Address, null, scanItem.FunType) { Value = ushortResult });
 
                     foreach (var ushortPoint in
                              RegistedPoints.Where(x => x.FunType == scanItem.FunType &&
@@ -317,10 +322,9 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
 
                             var record = PointRecordValueDict[ushortPointItem.Key] as PlcPoint<ushort>;
                             if (record is not null)
-                            {
-                                ushortPointItem.IsNewValue = record.Value == ushortPointItem.Value;
-                                PointRecordValueDict[ushortPointItem.Key] = record;
-                            }
+                                ushortPointItem.IsNewValue = record.Value != ushortPointItem.Value;
+                            else ushortPointItem.IsNewValue = true;
+                            PointRecordValueDict[ushortPointItem.Key] = new PlcPoint<ushort>(ushortPointItem.Address, ushortPointItem.Descr, ushortPointItem.FunType) { Value = ushortPointItem.Value };
 
                             ushortPointItem.CallbackAction?.Invoke(ushortPointItem);
                         }
@@ -376,10 +380,9 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
 
                 var record = PointRecordValueDict[ushortPointItem.Key] as PlcPoint<ushort>;
                 if (record is not null)
-                {
-                    ushortPointItem.IsNewValue = record.Value == ushortPointItem.Value;
-                    PointRecordValueDict[ushortPointItem.Key] = record;
-                }
+                    ushortPointItem.IsNewValue = record.Value != ushortPointItem.Value;
+                else ushortPointItem.IsNewValue = true;
+                PointRecordValueDict[ushortPointItem.Key] = new PlcPoint<ushort>(ushortPointItem.Address, ushortPointItem.Descr, ushortPointItem.FunType) { Value = ushortPointItem.Value };
 
                 ushortPointItem.CallbackAction?.Invoke(ushortPointItem);
             }
@@ -411,6 +414,7 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
                 PointRecordValueDict[curPoint.Key] = valuedPoint.Value;
                 valuedPoint.IsNewValue = true;
             }
+            else valuedPoint.IsNewValue = false;
         }
         else
         {

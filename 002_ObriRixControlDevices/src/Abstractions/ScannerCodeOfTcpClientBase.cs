@@ -59,7 +59,11 @@ public abstract class ScannerCodeOfTcpClientBase : ScannerCodeBase<MegaTcpClient
             await Task.Delay(10);
             var sendBytes = ConnectorAdapter.StringEncoder.GetBytes(StartCommandLine);
             TcpMessage response = await ConnectorAdapter.WriteAndGetReplyAsync(sendBytes, timeout);
-            if(response==null)return null;
+            if (response == null)
+            {
+                Stop();
+                return null;
+            }
             Code = ParseMessage(response.ParseStirng(), response.Data);
             Stop();
             OnScannedEvent(Code);
@@ -68,6 +72,7 @@ public abstract class ScannerCodeOfTcpClientBase : ScannerCodeBase<MegaTcpClient
         catch (Exception e)
         {
             Logger.LogException(e);
+            Stop();
         }
 
         return null;
