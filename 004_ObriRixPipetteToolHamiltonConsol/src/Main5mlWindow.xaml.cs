@@ -55,8 +55,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 var sender = logEntity.Sender;
                 if (!sender.Contains("Pipette") && !sender.Contains("ConsoleView")
                       && !sender.Contains("DeviceView") && !sender.Contains("DeviceItem")&&!sender.Contains("Main5mlWindow")
-                    && !sender.Contains("Console5mlView") && !sender.Contains("Device5mlView")
-                    && !sender.Contains("Device5mlView") && !sender.Contains("Main5mlWindow")) return;
+                    && !sender.Contains("Console5mlView") && !sender.Contains("Device5mlView")) return;
                 if (sender.Contains("MainWindowExtensions")) return;
                 var msg =
                     $"[{logEntity.Crtime:HH:mm:ss.fff}][{logEntity.Level}]: {logEntity.Context}";

@@ -48,8 +48,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 var sender = logEntity.Sender;
                 if (sender.Contains("Pipette") == false && sender.Contains("ConsoleView") == false && sender.Contains("DeviceView") == false
                     && sender.Contains("DeviceItem") == false && sender.Contains("MainWindow") == false
-                    && sender.Contains("Console5mlView") == false && sender.Contains("Device5mlView") == false && sender.Contains("Device5mlView") == false
-                    && sender.Contains("MainWindow") == false)
+                    && sender.Contains("Console5mlView") == false && sender.Contains("Device5mlView") == false)
                     return;
                 if (sender.Contains("MainWindowExtensions")) return;
                 var para = $"[{logEntity.Crtime:HH:mm:ss.fff}][{logEntity.Level}]: {logEntity.Context}";
