@@ -30,11 +30,11 @@ namespace ObriRix.Connections.Web
             }
             else if (Request.HttpMethod == System.Net.Http.HttpMethod.Post.Method && Request.InputStream != null)
             {
-                Data = ReadLineAsBytes(Request.InputStream);
+                Data = ReadAllBytes(Request.InputStream);
             }
         }
 
-        private byte[] ReadLineAsBytes(Stream sourceStream)
+        private byte[] ReadAllBytes(Stream sourceStream)
         {
             MemoryStream buffer = new MemoryStream();
             int b;
@@ -62,7 +62,6 @@ namespace ObriRix.Connections.Web
             stream.Write(returnByteArr, 0, returnByteArr.Length);
         }
 
-        
         public async Task ReplyAsync(string data)
         {
             Stream stream = Response.OutputStream;
@@ -77,8 +76,7 @@ namespace ObriRix.Connections.Web
                 encoder = StringEncoder;
             if (Request.HttpMethod == System.Net.Http.HttpMethod.Post.Method && Data is byte[] byteData)
             {
-                string result = encoder.GetString(byteData);
-                return result;
+                return encoder.GetString(byteData);
             }
             return null;
         }
