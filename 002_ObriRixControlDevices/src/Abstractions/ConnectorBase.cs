@@ -51,20 +51,16 @@ namespace ObriRix.ControlDevices.Abstractions
 
         public override async Task<ConnectionState> CheckConnected()
         {
-            ConnectionState ret = ConnectionState.Disconnected;
-            if (ConnectorAdapter is null) return ret;
+            if (ConnectorAdapter is null) return ConnectionState.Disconnected;
 
-            ret = await ConnectorAdapter.CheckConnectedAsync();
-            return ret;
+            return await ConnectorAdapter.CheckConnectedAsync();
         }
 
         public override async Task<ConnectionState> ReconnectAsync()
         {
-            ConnectionState ret = ConnectionState.Disconnected;
-            if (ConnectorAdapter is null) return ret;
+            if (ConnectorAdapter is null) return ConnectionState.Disconnected;
 
-            ret = await ConnectorAdapter.ReconnectAsync();
-            return ret;
+            return await ConnectorAdapter.ReconnectAsync();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Runtime;
 using System.Threading.Tasks;
 using ObriRix.Contract;
 using ObriRix.Contract.Abstractions;
@@ -9,8 +8,7 @@ namespace ObriRix.ControlDevices.Abstractions
     /// 处理图像的工作类继承自该抽象类。
     /// </summary>
     /// <typeparam name="TImageType"></typeparam>
-    public abstract class ImageWorkServiceBase<TImageType> : 
-        WorkServiceBase
+    public abstract class ImageWorkServiceBase<TImageType> : WorkServiceBase
     {
         public string Name { get; set; }
         public string Header { get; set; }

@@ -96,21 +96,18 @@ public abstract class ModbusBase : ConnectorBase, IModbusClient
         {
             case TcpClientAdapter adapter:
 
-                var connectResult0 = await adapter.ReconnectAsync();
-                if (connectResult0 == ConnectionState.Connected)
+                result = await adapter.ReconnectAsync();
+                if (result == ConnectionState.Connected)
                 {
                     Master?.Dispose();
                     Master = null;
                 }
 
-                result = connectResult0;
                 break;
 
             case SerialPortAdapter adapter:
 
-                var connectResult1 = await adapter.ReconnectAsync();
-
-                result = connectResult1;
+                result = await adapter.ReconnectAsync();
                 break;
         }
 

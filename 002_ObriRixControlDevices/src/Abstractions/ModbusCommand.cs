@@ -52,7 +52,7 @@ public partial class ModbusCommand : IModbusCommand
     /// <param name="singleValueLength">地址偏移量</param>
     public void WriteValueList<T>(ushort startAddress, T[] valueList, ushort singleValueLength = 1)
     {
-        for (var i = 0; i < valueList.Count(); i++)
+        for (var i = 0; i < valueList.Length; i++)
         {
             var address = (ushort)(startAddress + i * singleValueLength);
             WriteValue(address, valueList[i]);

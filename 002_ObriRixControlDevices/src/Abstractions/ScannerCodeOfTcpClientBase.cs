@@ -19,16 +19,12 @@ public abstract class ScannerCodeOfTcpClientBase : ScannerCodeBase<MegaTcpClient
             CoreService = coreService;
             if (args.Length >= 1 && args[0] is System.Net.IPEndPoint ipEndPoint)
             {
-                ConnectorAdapter = new
-                    MegaTcpClient()
-                    {
-                        Logger = coreService.Logger,
-                        Name = Name
-                    };
-                if (ConnectorAdapter != null)
+                ConnectorAdapter = new MegaTcpClient()
                 {
-                    ConnectorAdapter.DataReceived += ConnectorOnDataReceived;
-                }
+                    Logger = coreService.Logger,
+                    Name = Name
+                };
+                ConnectorAdapter.DataReceived += ConnectorOnDataReceived;
 
                 ConnectionState = await ConnectorAdapter.ConnectAsync(ipEndPoint);
             }
