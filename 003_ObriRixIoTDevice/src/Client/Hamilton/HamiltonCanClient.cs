@@ -177,24 +177,24 @@ namespace ObriRix.IoTDevice.Client.Hamilton
             millisecondsTimeout = millisecondsTimeout is null or <= 0 ? Timeout.TotalMilliseconds : millisecondsTimeout;
             millisecondsTimeout = (millisecondsTimeout <= 3000 && PendingCanFrameList.Count > 0) ? 5000 : millisecondsTimeout;
 
-            var sw = Stopwatch.StartNew();
-            var sw2 = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
+            var stepStopwatch = Stopwatch.StartNew();
 
             if (PendingCanFrameList.Any())
             {
                 #region 发送数据
-                int count1 = 0;
+                int resendCount = 0;
                 var sendIndexs = PendingCanFrameList.Select(x => x.Index).Distinct().OrderBy(x => x).ToList();
-                for (int i = 0; i < sendIndexs.Count && sw.ElapsedMilliseconds < millisecondsTimeout && !cancellationToken.IsCancellationRequested;)
+                for (int i = 0; i < sendIndexs.Count && stopwatch.ElapsedMilliseconds < millisecondsTimeout && !cancellationToken.IsCancellationRequested;)
                 {
-                    var cfs = PendingCanFrameList.Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t => t.Id == x.Id && t.Mode == CanFrameType.Remote) == x.Index).ToList();
-                    if (cfs.Count == 0)
+                    var stepFrames = PendingCanFrameList.Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t => t.Id == x.Id && t.Mode == CanFrameType.Remote) == x.Index).ToList();
+                    if (stepFrames.Count == 0)
                     {
                         i++;
                         continue;
                     }
 
-                    foreach (var cf in cfs)
+                    foreach (var cf in stepFrames)
                     {
                         var id = cf.Mode == CanFrameType.Kick ? cf.Id + 0x400 : cf.Id;
                         SendData(id, 0, cf.Data);
@@ -202,13 +202,13 @@ namespace ObriRix.IoTDevice.Client.Hamilton
 
                     if (i == sendIndexs.Count - 1)
                     {
-                        foreach (var cf in cfs)
+                        foreach (var cf in stepFrames)
                             SendData(cf.Id, 0, cf.Data);
                         break;
                     }
 
-                    sw2.Restart();
-                    while (sw2.ElapsedMilliseconds <= (cfs.FirstOrDefault()?.Mode == CanFrameType.Kick ? 1000 : 200))
+                    stepStopwatch.Restart();
+                    while (stepStopwatch.ElapsedMilliseconds <= (stepFrames.FirstOrDefault()?.Mode == CanFrameType.Kick ? 1000 : 200))
                     {
                         if (!ReceiveCanData())
                         {
@@ -216,17 +216,17 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                             continue;
                         }
 
-                        var rs = cfs.All(x => CanResultList.Count(t => t.Id == x.Id && t.Mode == CanFrameType.Remote) > x.Index);
-                        if (rs)
+                        var allAnswered = stepFrames.All(x => CanResultList.Count(t => t.Id == x.Id && t.Mode == CanFrameType.Remote) > x.Index);
+                        if (allAnswered)
                         {
                             i++;
                             break;
                         }
                     }
 
-                    if (sendIndexs.Count == 2 && !(count1++ < 3))
+                    if (sendIndexs.Count == 2 && !(resendCount++ < 3))
                     {
-                        count1 = 0;
+                        resendCount = 0;
                         i++;
                     }
                 }
@@ -245,39 +245,39 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                 return null;
             }
 
-            sw2 = null;
+            stepStopwatch = null;
             var waitFinishIds = idList.ToList().Where(x => !CanResultList.Any(t => t.Id == x && t.IsFinish)).ToList();
             while (waitFinishIds.Any())
             {
-                if (sw.ElapsedMilliseconds >= millisecondsTimeout || cancellationToken.IsCancellationRequested)
+                if (stopwatch.ElapsedMilliseconds >= millisecondsTimeout || cancellationToken.IsCancellationRequested)
                 {
-                    sw.Stop();
+                    stopwatch.Stop();
 
-                    var ss = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
+                    var keptResults = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
                     CanResultList = new BlockingCollection<CanFrame>();
-                    foreach (var item in ss)
+                    foreach (var item in keptResults)
                         CanResultList.TryAdd(item);
 
                     waitFinishIds.ToList().ForEach(x => CanResultList.Add(new CanFrame { Id = x, Data = Encoding.ASCII.GetBytes("Timeout") }));
 
                     break;
                 }
-                sw2 ??= Stopwatch.StartNew();
+                stepStopwatch ??= Stopwatch.StartNew();
 
                 if (!ReceiveCanData())
                 {
-                    if (sw.ElapsedMilliseconds >= (millisecondsTimeout - 1000))
+                    if (stopwatch.ElapsedMilliseconds >= (millisecondsTimeout - 1000))
                     {
                         SendRemoteFrame(waitFinishIds.ToArray());
                     }
-                    else if (sw2?.ElapsedMilliseconds > 100)
+                    else if (stepStopwatch?.ElapsedMilliseconds > 100)
                     {
-                        var bbb = CanResultList.Where(x => x.Mode == CanFrameType.Kick).Select(x => x.Id).ToList();
-                        var aaa = CanResultList.Where(x => x.IsFinish).Select(x => x.Id).ToList();
-                        var waitFinishIds2 = bbb.Where(x => !aaa.Contains(x)).ToArray();
-                        if (waitFinishIds2.Any())
+                        var kickedIds = CanResultList.Where(x => x.Mode == CanFrameType.Kick).Select(x => x.Id).ToList();
+                        var finishedIds = CanResultList.Where(x => x.IsFinish).Select(x => x.Id).ToList();
+                        var unfinishedKickIds = kickedIds.Where(x => !finishedIds.Contains(x)).ToArray();
+                        if (unfinishedKickIds.Any())
                         {
-                            SendRemoteFrame(waitFinishIds2);
+                            SendRemoteFrame(unfinishedKickIds);
                         }
                     }
 
@@ -288,7 +288,7 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                     waitFinishIds = waitFinishIds.Where(x => !CanResultList.Any(t => t.Id == x && t.IsFinish)).ToList();
 
                     if (waitFinishIds.Any())
-                        sw2.Restart();
+                        stepStopwatch.Restart();
                 }
             }
 
