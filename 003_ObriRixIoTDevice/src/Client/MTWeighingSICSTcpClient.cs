@@ -27,8 +27,7 @@ namespace ObriRix.IoTDevice.Client
 
         public override Task<IoTResult> SendAsync(byte[] data)
         {
-            byte[] data1 = AddCRLF(data);
-            return base.SendAsync(data1);
+            return base.SendAsync(AddCRLF(data));
         }
 
         #region BaseMethod

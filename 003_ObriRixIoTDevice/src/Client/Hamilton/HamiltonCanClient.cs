@@ -124,19 +124,19 @@ namespace ObriRix.IoTDevice.Client.Hamilton
 
         public static IDictionary<uint, string> LoadSerialNumberList()
         {
-            var sndict = new Dictionary<uint, string>();
+            var serialNumbers = new Dictionary<uint, string>();
             var client = new HamiltonCanClient();
             for (uint i = 0; i < 10; i++)
             {
                 var (state, SN) = client.ReadSerialNumber(i);
                 if (state)
                 {
-                    sndict.Add(i, SN);
+                    serialNumbers.Add(i, SN);
                     Console.WriteLine("SN: " + SN);
                 }
             }
 
-            return sndict;
+            return serialNumbers;
         }
 
         private (bool success, string SNCode) ReadSerialNumber(uint deviceIndex)

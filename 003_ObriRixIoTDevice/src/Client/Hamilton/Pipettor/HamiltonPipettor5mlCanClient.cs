@@ -283,35 +283,29 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
             {
                 case "MG":
                     {
-                        var bl = JsonConvert.DeserializeObject<SuckFluidByMg>(json);
+                        var mg = JsonConvert.DeserializeObject<SuckFluidByMg>(json);
+                        (mg.da, _) = HandleArgs(volume == 0 ? mg.da : volume);
 
-                        var volume_t = volume == 0 ? bl.da : volume;
-                        (bl.da, _) = HandleArgs(volume_t);
-
-                        errorMsg = bl.CheckValues();
-                        command = bl.GetCommandLine();
+                        errorMsg = mg.CheckValues();
+                        command = mg.GetCommandLine();
                     }
                     break;
                 case "ME":
                     {
-                        var bl = JsonConvert.DeserializeObject<SuckFluidByMe>(json);
+                        var me = JsonConvert.DeserializeObject<SuckFluidByMe>(json);
+                        (me.da, me.zi) = HandleArgs(volume == 0 ? me.da : volume, me.zi);
 
-                        var volume_t = volume == 0 ? bl.da : volume;
-                        (bl.da, bl.zi) = HandleArgs(volume_t, bl.zi);
-
-                        errorMsg = bl.CheckValues();
-                        command = bl.GetCommandLine();
+                        errorMsg = me.CheckValues();
+                        command = me.GetCommandLine();
                     }
                     break;
                 case "MA":
                     {
-                        var bl = JsonConvert.DeserializeObject<SuckFluidByMa>(json);
+                        var ma = JsonConvert.DeserializeObject<SuckFluidByMa>(json);
+                        (ma.da, ma.zi) = HandleArgs(volume == 0 ? ma.da : volume, ma.zi);
 
-                        var volume_t = volume == 0 ? bl.da : volume;
-                        (bl.da, bl.zi) = HandleArgs(volume_t, bl.zi);
-
-                        errorMsg = bl.CheckValues();
-                        command = bl.GetCommandLine();
+                        errorMsg = ma.CheckValues();
+                        command = ma.GetCommandLine();
                     }
                     break;
                 default:
@@ -356,10 +350,10 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
             {
                 case "ML":
                     {
-                        var bl = JsonConvert.DeserializeObject<DrainageFluidByMl>(json);
+                        var ml = JsonConvert.DeserializeObject<DrainageFluidByMl>(json);
 
-                        errorMsg = bl.CheckValues();
-                        command = bl.GetCommandLine();
+                        errorMsg = ml.CheckValues();
+                        command = ml.GetCommandLine();
                     }
                     break;
                 case "MH":
@@ -545,13 +539,13 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
         {
             List<ICanFrame> packets = new List<ICanFrame>();
 
-            byte chunckIndex = 1;
+            byte chunkIndex = 1;
 
             foreach (var chunk in chunks)
             {
-                bool eom = chunckIndex == chunks.Count;
-                packets.Add(new HamiltonCanFrame(CanFrameType.Data, senderId, receiverId, chunk, chunckIndex, eom));
-                chunckIndex++;
+                bool eom = chunkIndex == chunks.Count;
+                packets.Add(new HamiltonCanFrame(CanFrameType.Data, senderId, receiverId, chunk, chunkIndex, eom));
+                chunkIndex++;
             }
 
             return packets;
@@ -562,10 +556,10 @@ namespace ObriRix.IoTDevice.Client.Hamilton.Pipettor
         /// </summary>
         private static (uint, uint) HandleArgs(uint da, uint zi = 0)
         {
-            var t1 = (uint)(da / D_AXIS_STEP); // 求D轴所需值
-            var t2 = zi == 0 ? 0 : (uint)((double)zi / Z_AXIS_STEP); // 求Z轴所需值
+            var daResult = (uint)(da / D_AXIS_STEP); // 求D轴所需值
+            var ziResult = zi == 0 ? 0 : (uint)(zi / Z_AXIS_STEP); // 求Z轴所需值
 
-            return (t1, t2);
+            return (daResult, ziResult);
         }
 
 
