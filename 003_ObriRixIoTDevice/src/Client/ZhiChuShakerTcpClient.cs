@@ -81,18 +81,12 @@ public class ZhiChuShakerTcpClient(string ip, int port, int timeoutMilliseconds 
             if (respSetParams.ErrorCode == 0)
             {
                 var setCodes = respSetParams.CreateReader().ToUInt16s(EndianType.Big).ToArray();
-                double targetTemp = setCodes[0] / 10.0;
-                ushort targetRPM = setCodes[2];
-                short mixTemp = (short)setCodes[18];
-                ushort mixRPM = setCodes[20];
-                ushort maxTemp = setCodes[19];
-                ushort maxRPM = setCodes[21];
-                state.TargetTemp = targetTemp;
-                state.TargetRPM = targetRPM;
-                state.MixTemp = mixTemp;
-                state.MixRPM = mixRPM;
-                state.MaxTemp = maxTemp;
-                state.MaxRPM = maxRPM;
+                state.TargetTemp = setCodes[0] / 10.0;
+                state.TargetRPM = setCodes[2];
+                state.MinTemp = (short)setCodes[18];
+                state.MinRPM = setCodes[20];
+                state.MaxTemp = setCodes[19];
+                state.MaxRPM = setCodes[21];
             }
             else
                 return IoTResult.ResultResolver<ZhiChuShakerState?>(respSetParams, null);

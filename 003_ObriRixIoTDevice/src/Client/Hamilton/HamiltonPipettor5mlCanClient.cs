@@ -302,8 +302,8 @@ namespace ObriRix.IoTDevice.Client.Hamilton
             while (i < commandLine.Length)//长度为8以下时为最后一帧
             {
                 var data = new byte[8];
-                var array = commandLine.Skip(i).ToArray();
-                var subArray = array.Take(7).Select(Convert.ToByte).ToArray();
+                var remaining = commandLine.Skip(i).ToArray();
+                var subArray = remaining.Take(7).Select(Convert.ToByte).ToArray();
 
                 Array.Copy(subArray, data, subArray.Length);
 
@@ -311,13 +311,13 @@ namespace ObriRix.IoTDevice.Client.Hamilton
                 int indexArrayMod = frameCount >= 15 ? frameCount - 16 : frameCount;
                 //分包总数量+此包编号
                 //(7*(总包数-1)+8)转16进制相加
-                if (array.Length > 7)
+                if (remaining.Length > 7)
                 {
                     data[7] = (byte)(113 + indexArrayMod);
                 }
                 else
                 {
-                    data[7] = (byte)(129 + indexArrayMod + (array.Length << 4));
+                    data[7] = (byte)(129 + indexArrayMod + (remaining.Length << 4));
                 }
 
                 _canService.PendingCanFrameList.TryAdd(

@@ -86,7 +86,7 @@ namespace ObriRix.IoTDevice.Model.Result
         /// <summary>
         /// 最小转速
         /// </summary>
-        public ushort MixRPM { get; set; }
+        public ushort MinRPM { get; set; }
         /// <summary>
         /// 最大速度
         /// </summary>
@@ -94,7 +94,7 @@ namespace ObriRix.IoTDevice.Model.Result
         /// <summary>
         /// 最小温度
         /// </summary>
-        public short MixTemp { get; set; }
+        public short MinTemp { get; set; }
         /// <summary>
         /// 最大温度
         /// </summary>
