@@ -43,8 +43,7 @@ namespace ObriRix.IoTDevice
 
             // 先挂接收处理，首次连接失败后由重连插件连上时也能收到数据
             this._tcpClient.Received += OnReceived;
-            var result = this._tcpClient.TryConnect();
-            return result;
+            return this._tcpClient.TryConnect();
         }
 
         public override async Task<Result> ConnectAsync()
@@ -65,8 +64,7 @@ namespace ObriRix.IoTDevice
            }));
 
             this._tcpClient.Received += OnReceived;
-            var result = await this._tcpClient.TryConnectAsync();
-            return result;
+            return await this._tcpClient.TryConnectAsync();
         }
 
         private async Task OnReceived(TouchSocket.Sockets.ITcpClient a, ReceivedDataEventArgs e)
@@ -76,12 +74,12 @@ namespace ObriRix.IoTDevice
 
             IEnumerable<int> sendKey = this._subscribers.Where(p => p.Value.CanIdResolver(frame)).Select(p => p.Key);
             foreach (var p in sendKey)
+            {
+                if (this._subscribers.TryGetValue(p, out IIoTDeviceCanClient canClient))
                 {
-                    if (this._subscribers.TryGetValue(p, out IIoTDeviceCanClient canClient))
-                    {
-                        await canClient.OnCanDataReceived(frame);
-                    }
+                    await canClient.OnCanDataReceived(frame);
                 }
+            }
         }
 
 

@@ -607,8 +607,6 @@ namespace ObriRix.IoTDevice.Client
             // BitConverter uses host byte order, little-endian on common platforms, so reversing
             // gives the big-endian 4-byte id the frame expects.
             datas.AddRange(BitConverter.GetBytes(id).Reverse());
-            byte[] frame = new byte[chunkSize];
-            Array.Copy(data, frame, data.Length);
             datas.AddRange(data);
             datas.Add(security);
             return datas.ToArray();
@@ -628,8 +626,7 @@ namespace ObriRix.IoTDevice.Client
                 throw new ArgumentException("Receiver ID must be 5 bit");
             // Id layout: bits 0-4 are the receiver, bits 5-9 this node, bit 10 the kick flag. For
             // example, receiver 3, NodeId 1 and kick give 3 | 32 | 1024 = 1059.
-            uint id = (uint)(receiverID | (NodeId << 5) | (Convert.ToInt32(isKick) << 10));
-            return id;
+            return (uint)(receiverID | (NodeId << 5) | (Convert.ToInt32(isKick) << 10));
         }
         /// <summary>
         /// GenerateSecurityCode
@@ -655,27 +652,27 @@ namespace ObriRix.IoTDevice.Client
         {
             // The mask 0x3FF keeps the low 10 id bits (receiver and sender) and drops the kick
             // bit.
-            ushort id = 0b1111111111;//获取最后ID
+            ushort idMask = 0b1111111111;//获取最后ID
             // The frame starts with its 4-byte big-endian id.
             byte[] idFrame = checkFrame[..4];
             uint longValue = TouchSocketBitConverter.BigEndian.ToUInt32(idFrame, 0);
-            byte[] idByte = TouchSocketBitConverter.BigEndian.GetBytes(longValue & id);
-            List < byte> byteArray = idByte.ToList();
+            byte[] idByte = TouchSocketBitConverter.BigEndian.GetBytes(longValue & idMask);
+            List<byte> byteArray = idByte.ToList();
             // The id is followed by DLC zero bytes.
-            byteArray.AddRange(new byte [DLC]);
+            byteArray.AddRange(new byte[DLC]);
             return byteArray.ToArray();
         }
 
         private bool RemoteFrameCheck(byte[] remoteFrame,byte[] checkFrame)
         {
-            ushort id = 0b1111111111;//获取最后ID
+            ushort idMask = 0b1111111111;//获取最后ID
             byte[] idFrame = remoteFrame[..4];
             uint idlongValue = TouchSocketBitConverter.BigEndian.ToUInt32(idFrame, 0);
             byte[] checkIdFrame = checkFrame[..4];
             uint checkIdlongValue = TouchSocketBitConverter.BigEndian.ToUInt32(checkIdFrame, 0);
             // The reply comes from the frame's receiver to its sender: its 4-byte id, read
             // big-endian, holds the sent frame's receiver and sender swapped.
-            return (idlongValue & id) == (((checkIdlongValue & 0b11111) << 5) | ((checkIdlongValue >> 5) & 0b11111));
+            return (idlongValue & idMask) == (((checkIdlongValue & 0b11111) << 5) | ((checkIdlongValue >> 5) & 0b11111));
         }
 
         private byte[] KickPacker(int receiverID)
