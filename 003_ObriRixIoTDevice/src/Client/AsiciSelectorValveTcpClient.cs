@@ -42,8 +42,7 @@ namespace ObriRix.IoTDevice.Client
         /// <returns></returns>
         public override async Task<IoTResult> SendAsync(byte[] data)
         {
-            var requetData = ModbusCRC16.GetCRC16(data);
-            return await base.SendAsync(requetData);
+            return await base.SendAsync(ModbusCRC16.GetCRC16(data));
         }
 
         /// <summary>
