@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ObriRix.Logger;
-using static System.Collections.Specialized.BitVector32;
 
 namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.CanDevice;
 
@@ -140,27 +139,27 @@ public class PipetteItem
         switch (suckType)
         {
             case 1://M1吸液
-                var obj1 = System.Text.JsonHelper.FromJson<SuckFluidByMg>(json);
-                var calcValue1 = CalcDaAndZiStepValue(obj1.da, 0);
-                obj1.da = calcValue1.da;
-                msg = obj1.CheckValues();
-                commandLine = obj1.GetCommandLine();
+                var mg = System.Text.JsonHelper.FromJson<SuckFluidByMg>(json);
+                var mgSteps = CalcDaAndZiStepValue(mg.da, 0);
+                mg.da = mgSteps.da;
+                msg = mg.CheckValues();
+                commandLine = mg.GetCommandLine();
                 break;
             case 2://M2吸液
-                var obj2 = System.Text.JsonHelper.FromJson<SuckFluidByMe>(json);
-                var calcValue2 = CalcDaAndZiStepValue(obj2.da, obj2.zi);
-                obj2.da = calcValue2.da;
-                obj2.zi = calcValue2.zi;
-                msg = obj2.CheckValues();
-                commandLine = obj2.GetCommandLine();
+                var me = System.Text.JsonHelper.FromJson<SuckFluidByMe>(json);
+                var meSteps = CalcDaAndZiStepValue(me.da, me.zi);
+                me.da = meSteps.da;
+                me.zi = meSteps.zi;
+                msg = me.CheckValues();
+                commandLine = me.GetCommandLine();
                 break;
             case 3://M3吸液
-                var obj3 = System.Text.JsonHelper.FromJson<SuckFluidByMa>(json);
-                var calcValue3 = CalcDaAndZiStepValue(obj3.da, obj3.zi);
-                obj3.da = calcValue3.da;
-                obj3.zi = calcValue3.zi;
-                msg = obj3.CheckValues();
-                commandLine = obj3.GetCommandLine();
+                var ma = System.Text.JsonHelper.FromJson<SuckFluidByMa>(json);
+                var maSteps = CalcDaAndZiStepValue(ma.da, ma.zi);
+                ma.da = maSteps.da;
+                ma.zi = maSteps.zi;
+                msg = ma.CheckValues();
+                commandLine = ma.GetCommandLine();
                 break;
             default:
                 msg = "不存在的吸液类型 " + suckType;
@@ -194,39 +193,39 @@ public class PipetteItem
         switch (cmd)
         {
             case "MG"://M1吸液
-                var obj1 = System.Text.JsonHelper.FromJson<SuckFluidByMg>(json);
+                var mg = System.Text.JsonHelper.FromJson<SuckFluidByMg>(json);
                 if (volumn != 0)
                 {
-                    obj1.da = volumn;
+                    mg.da = volumn;
                 }
-                var calcValue1 = CalcDaAndZiStepValue(obj1.da, 0);
-                obj1.da = calcValue1.da;
-                msg = obj1.CheckValues();
-                commandLine = obj1.GetCommandLine();
+                var mgSteps = CalcDaAndZiStepValue(mg.da, 0);
+                mg.da = mgSteps.da;
+                msg = mg.CheckValues();
+                commandLine = mg.GetCommandLine();
                 break;
             case "ME"://M2吸液
-                var obj2 = System.Text.JsonHelper.FromJson<SuckFluidByMe>(json);
+                var me = System.Text.JsonHelper.FromJson<SuckFluidByMe>(json);
                 if (volumn != 0)
                 {
-                    obj2.da = volumn;
+                    me.da = volumn;
                 }
-                var calcValue2 = CalcDaAndZiStepValue(obj2.da, obj2.zi);
-                obj2.da = calcValue2.da;
-                obj2.zi = calcValue2.zi;
-                msg = obj2.CheckValues();
-                commandLine = obj2.GetCommandLine();
+                var meSteps = CalcDaAndZiStepValue(me.da, me.zi);
+                me.da = meSteps.da;
+                me.zi = meSteps.zi;
+                msg = me.CheckValues();
+                commandLine = me.GetCommandLine();
                 break;
             case "MA"://M3吸液
-                var obj3 = System.Text.JsonHelper.FromJson<SuckFluidByMa>(json);
+                var ma = System.Text.JsonHelper.FromJson<SuckFluidByMa>(json);
                 if (volumn != 0)
                 {
-                    obj3.da = volumn;
+                    ma.da = volumn;
                 }
-                var calcValue3 = CalcDaAndZiStepValue(obj3.da, obj3.zi);
-                obj3.da = calcValue3.da;
-                obj3.zi = calcValue3.zi;
-                msg = obj3.CheckValues();
-                commandLine = obj3.GetCommandLine();
+                var maSteps = CalcDaAndZiStepValue(ma.da, ma.zi);
+                ma.da = maSteps.da;
+                ma.zi = maSteps.zi;
+                msg = ma.CheckValues();
+                commandLine = ma.GetCommandLine();
                 break;
             default:
                 msg = "不存在的吸液类型 " + cmd;
@@ -300,20 +299,19 @@ public class PipetteItem
     {
         var commandLine = "";
         var msg = "";
-        var ret = "";
         switch (drainageType)
         {
             case 1://MLdump
-                var obj1 = System.Text.JsonHelper.FromJson<DrainageFluidByMl>(json);
-                msg = obj1.CheckValues();
-                commandLine = obj1.GetCommandLine();
+                var ml = System.Text.JsonHelper.FromJson<DrainageFluidByMl>(json);
+                msg = ml.CheckValues();
+                commandLine = ml.GetCommandLine();
                 break;
             case 2://MHdump
-                var obj2 = System.Text.JsonHelper.FromJson<DrainageFluidByMh>(json);
-                var calcValue2 = CalcDaAndZiStepValue(obj2.db, obj2.za);
-                obj2.db = calcValue2.da;
-                msg = obj2.CheckValues();
-                commandLine = obj2.GetCommandLine();
+                var mh = System.Text.JsonHelper.FromJson<DrainageFluidByMh>(json);
+                var mhSteps = CalcDaAndZiStepValue(mh.db, mh.za);
+                mh.db = mhSteps.da;
+                msg = mh.CheckValues();
+                commandLine = mh.GetCommandLine();
                 break;
             default:
                 msg = "不存在的分液类型 " + drainageType;
@@ -343,13 +341,12 @@ public class PipetteItem
             return "指令类型错误";
         }
         cmd = match.Groups[1].Value;
-        var ret = "";
         switch (cmd)
         {
             case "ML"://MLdump
-                var obj1 = System.Text.JsonHelper.FromJson<DrainageFluidByMl>(json);
-                msg = obj1.CheckValues();
-                commandLine = obj1.GetCommandLine();
+                var ml = System.Text.JsonHelper.FromJson<DrainageFluidByMl>(json);
+                msg = ml.CheckValues();
+                commandLine = ml.GetCommandLine();
                 break;
             case "MH":
                 msg = "一吸多分暂未完成";
@@ -377,7 +374,7 @@ public class PipetteItem
         if (zi != 0)
         {
             uint dec_zi = (uint)(zi / z_step);
-            return new(dec_da, (uint)dec_zi);
+            return new(dec_da, dec_zi);
         }
         return new(dec_da, 0);
     }
@@ -523,29 +520,28 @@ public class PipetteItem
 
     internal void ExecCommand(string commandLine)
     {
-        var pend = _canService.SendCanFrameList;
-        var setCmdKick = new CanFrame
+        var kickFrame = new CanFrame
         {
             Id = Id,
             Mode = PackageType.Kick,
             Data = new byte[8],
             Index = 0,
         };
-        pend.TryAdd(setCmdKick);
-        for (int i = 0, c = 0; i < commandLine.Length; i += 7, c++)
+        _canService.SendCanFrameList.TryAdd(kickFrame);
+        for (int i = 0, frameIndex = 0; i < commandLine.Length; i += 7, frameIndex++)
         {
-            var packageTask = new byte[8];
-            var setCmdBuyCurveSql = commandLine.Skip(i).ToArray();
-            var data = setCmdBuyCurveSql.Take(7).Select(Convert.ToByte).ToArray();
-            Array.Copy(data, packageTask, data.Length);
-            var del = c >= 15 ? c - 16 : c;
-            packageTask[7] = setCmdBuyCurveSql.Length > 7 ? (byte)(0x71 + del) : (byte)(0x81 + del + (setCmdBuyCurveSql.Length << 4));
+            var frameData = new byte[8];
+            var remaining = commandLine.Skip(i).ToArray();
+            var chunk = remaining.Take(7).Select(Convert.ToByte).ToArray();
+            Array.Copy(chunk, frameData, chunk.Length);
+            var indexMod = frameIndex >= 15 ? frameIndex - 16 : frameIndex;
+            frameData[7] = remaining.Length > 7 ? (byte)(0x71 + indexMod) : (byte)(0x81 + indexMod + (remaining.Length << 4));
             _canService.SendCanFrameList.TryAdd(new CanFrame
             {
                 Id = Id,
-                Data = packageTask,
+                Data = frameData,
                 Mode = PackageType.Data,
-                Index = c + 1,
+                Index = frameIndex + 1,
             });
         }
     }

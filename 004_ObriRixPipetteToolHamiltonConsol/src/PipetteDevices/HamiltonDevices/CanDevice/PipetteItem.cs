@@ -310,27 +310,27 @@ public class PipetteItem
 
     internal void ExecCommand(string commandLine)
     {
-        var fram1 = new CanFrame
+        var kickFrame = new CanFrame
         {
             Id = Id,
             Mode = PackageType.Kick,
             Data = new byte[8],
             Index = 0
         };
-        _canService.SendCanFrameList.TryAdd(fram1);
-        for (int i = 0, j = 0; i < commandLine.Length; i += 7, j++)
+        _canService.SendCanFrameList.TryAdd(kickFrame);
+        for (int i = 0, frameIndex = 0; i < commandLine.Length; i += 7, frameIndex++)
         {
-            var buf = new byte[8];
+            var frameData = new byte[8];
             //剩余的分包可用的数据
-            var ls = commandLine.Skip(i).ToArray();
-            var str = ls.Take(7); //提取每次符合条件的连续元素构成元素序列
-            var tempBuf = str.Select(Convert.ToByte).ToArray();
-            Array.Copy(tempBuf, buf, tempBuf.Length);
-            var jj = j >= 15 ? j - 16 : j;
+            var remaining = commandLine.Skip(i).ToArray();
+            //提取每次符合条件的连续元素构成元素序列
+            var chunk = remaining.Take(7).Select(Convert.ToByte).ToArray();
+            Array.Copy(chunk, frameData, chunk.Length);
+            var indexMod = frameIndex >= 15 ? frameIndex - 16 : frameIndex;
             //最后一个字节为包序号，末包的高4位为有效数据长度
-            buf[7] = ls.Length > 7 ? (byte)(0x71 + jj) : (byte)(0x80 + (jj + 1) + (ls.Length << 4));
+            frameData[7] = remaining.Length > 7 ? (byte)(0x71 + indexMod) : (byte)(0x80 + (indexMod + 1) + (remaining.Length << 4));
 
-            var frame = new CanFrame { Id = Id, Data = buf, Mode = PackageType.Data, Index = j + 1 };
+            var frame = new CanFrame { Id = Id, Data = frameData, Mode = PackageType.Data, Index = frameIndex + 1 };
             _canService.SendCanFrameList.TryAdd(frame);
         }
     }
