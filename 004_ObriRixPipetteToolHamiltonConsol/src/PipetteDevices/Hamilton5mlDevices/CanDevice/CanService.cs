@@ -125,7 +125,7 @@ public partial class CanService
                 stInitConfig = new VCI_INIT_CONFIG
                 {
                     AccCode = 0,
-                    AccMask = uint.MaxValue, 
+                    AccMask = uint.MaxValue,
                     Timing0 = 0,
                     Timing1 = 0x14,
                     Filter = 0,
@@ -137,7 +137,7 @@ public partial class CanService
                 stInitConfig = new VCI_INIT_CONFIG
                 {
                     AccCode = 0,
-                    AccMask = uint.MaxValue, 
+                    AccMask = uint.MaxValue,
                     Timing0 = 0x03,
                     Timing1 = 0x1c,
                     Filter = 0,
@@ -243,13 +243,13 @@ public partial class CanService
                 // exactly one remote reply for that Id has arrived. A step with no such frame is
                 // passed over.
                 var canFrames = SendCanFrameList
-                    .Where(x => x.Index == sendIndexs[i] && CanResultList.Count (t=>t.Id==x.Id &&t.Mode==PackageType.Remote)== x.Index).ToList();
+                    .Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t => t.Id == x.Id && t.Mode == PackageType.Remote) == x.Index).ToList();
 
                 //根据枪头mask方式选择CanId
                 if (canFrames.Count == 0)
-                { 
+                {
                     i++;
-                    continue; 
+                    continue;
                 }
                 foreach (var canFrame in canFrames)
                 {
@@ -287,7 +287,7 @@ public partial class CanService
                     }
 
                     var isSuccess =
-                        canFrames.All(x => CanResultList.Count (t=>t.Id==x.Id &&t.Mode==PackageType.Remote)  > x.Index);
+                        canFrames.All(x => CanResultList.Count(t => t.Id == x.Id && t.Mode == PackageType.Remote) > x.Index);
                     if (isSuccess)
                     {
                         i++;
@@ -333,25 +333,25 @@ public partial class CanService
                 stopwatch.Stop();
                 foreach (var waitFinishId in waitFinishIds)
                 {
-                    var reminder = CanResultList.Where(x => x.Id == waitFinishId && x.Mode == PackageType.Data)
+                    var receivedBytes = CanResultList.Where(x => x.Id == waitFinishId && x.Mode == PackageType.Data)
                         .SelectMany(x => x.Data).ToArray();
                     // The log shows the partial ASCII received for that channel. If nothing
                     // arrived, the message is only written when the budget exceeds 200 ms.
-                    if (reminder.Any())
-                        Logger?.LogError($"移液枪#{waitFinishId}收取执行动作返回帧超时Timeout,已收取此枪数据:{Encoding.ASCII.GetString(reminder)}",
+                    if (receivedBytes.Any())
+                        Logger?.LogError($"移液枪#{waitFinishId}收取执行动作返回帧超时Timeout,已收取此枪数据:{Encoding.ASCII.GetString(receivedBytes)}",
                             EventIDs.PipetteComm);
                     else if (millisecondsTimeout > 200)
                         Logger?.LogError($"移液枪#{waitFinishId}收取执行动作返回帧超时Timeout,此枪未收取任何返回帧", EventIDs.PipetteComm);
                 }
 
                 // 2 超时时间内. 没匹配完成的帧,删掉已收取的返回帧
-                var outTimeFrameData = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
+                var keptFrames = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
                 // The collection is rebuilt to drop every frame of a timed-out id, then one frame
                 // carrying the ASCII bytes of "Timeout" is added per such id.
                 CanResultList = new BlockingCollection<CanFrame>();
-                foreach (var outTimeFrame in outTimeFrameData)
+                foreach (var frame in keptFrames)
                 {
-                    CanResultList.TryAdd(outTimeFrame);
+                    CanResultList.TryAdd(frame);
                 }
 
                 waitFinishIds.ToList().ForEach(x =>
@@ -404,12 +404,11 @@ public partial class CanService
         // Keeps Data frames, either all of them or only finished ones when isAllResult is false.
         // It groups them by Id in ascending order and joins each group's bytes into one ASCII
         // string.
-        var result = CanResultList
+        return CanResultList
             .Where(x => x.Mode == PackageType.Data && (x.IsFinish || isAllResult))
             .GroupBy(x => x.Id)
             .OrderBy(x => x.Key)
             .ToDictionary(k => k.Key, v => Encoding.ASCII.GetString(v.SelectMany(x => x.Data).ToArray()));
-        return result;
     }
 
     public Task<IDictionary<uint, string>> DecodeResultDataAsync(IEnumerable<uint> idList,
@@ -423,9 +422,9 @@ public partial class CanService
         return Task.Run(() => DecodeResultData(idList, isAllResult, isKeepReceive, millisecondsTimeout));
     }
 
-    private void SendRemoteFrame(params uint[] pipettelIdList)
+    private void SendRemoteFrame(params uint[] pipetteIds)
     {
-        foreach (var id in pipettelIdList)
+        foreach (var id in pipetteIds)
             SendData(id << 5, 1, new byte[8]);
     }
 

@@ -247,7 +247,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
             // order, until the timeout has passed.
             if (SendCanFrameList.Any())
             {
-                var sendIndexC = 0;
+                var resendCount = 0;
                 var sendIndexs = SendCanFrameList.Select(x => x.Index).Distinct().OrderBy(x => x).ToList();
                 var i = 0;
                 while (i < sendIndexs.Count && stopwatchTimeout.ElapsedMilliseconds < millisecondsTimeout)
@@ -255,14 +255,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                     // Keeps the frames at this step whose Remote-reply count for their Id equals
                     // their Index, meaning they are still one reply short. If none qualify, the
                     // step is skipped.
-                    List<CanFrame> lastList = SendCanFrameList
-                        .Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t=>t.Id==x.Id && t.Mode==PackageType.Remote) == x.Index).ToList();
-                    if (lastList.Count == 0)
+                    List<CanFrame> stepFrames = SendCanFrameList
+                        .Where(x => x.Index == sendIndexs[i] && CanResultList.Count(t => t.Id == x.Id && t.Mode == PackageType.Remote) == x.Index).ToList();
+                    if (stepFrames.Count == 0)
                     {
                         i++;
                         continue;
                     }
-                    foreach (var canFrame in lastList)
+                    foreach (var canFrame in stepFrames)
                     {
                         // Kick frames go out on Id + 1024; other modes go out on their own Id.
                         var sendId = canFrame.Mode == PackageType.Kick ? canFrame.Id + 1024 : canFrame.Id;
@@ -272,7 +272,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                     // phase one ends without waiting for replies.
                     if (i == sendIndexs.Count - 1)
                     {
-                        foreach (var canFrame in lastList)//补发（exe）
+                        foreach (var canFrame in stepFrames)//补发（exe）
                             SendData(canFrame.Id, 0, canFrame.Data);
                         break;
                     }
@@ -280,7 +280,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
 
                     // Kick frames get 1000 ms for replies and other modes get 200 ms. The mode of
                     // the first frame decides for the whole step.
-                    while (stopwatch.ElapsedMilliseconds <= (lastList.FirstOrDefault()?.Mode == PackageType.Kick ? 1000 : 200))
+                    while (stopwatch.ElapsedMilliseconds <= (stepFrames.FirstOrDefault()?.Mode == PackageType.Kick ? 1000 : 200))
                     {
                         var receiveResult = ReceiveCanData();
                         if (!receiveResult)
@@ -292,22 +292,22 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                         {
                             // The step is done once each frame has more Remote replies than its
                             // Index. Example: Index 0 needs one reply.
-                            var isSendFinish = lastList.All(x => CanResultList.Count(t => t.Id == x.Id && t.Mode == PackageType.Remote) > x.Index);
+                            var isSendFinish = stepFrames.All(x => CanResultList.Count(t => t.Id == x.Id && t.Mode == PackageType.Remote) > x.Index);
                             if (isSendFinish)
                             {
-                                i++;break;//至少收完一枪进入下一条指令的解码
+                                i++;
+                                break;//至少收完一枪进入下一条指令的解码
                             }
-                                
-                        }                      
+                        }
                     }
                     //补发逻辑
                     //补发mix指令涉及2把枪起始下标为0,1时循环四次
-                    if (sendIndexs.Count == 2 && sendIndexC++ >= 3)
+                    if (sendIndexs.Count == 2 && resendCount++ >= 3)
                     {
-                        // sendIndexC reads 0, 1, 2, 3 on successive passes and the check is true
+                        // resendCount reads 0, 1, 2, 3 on successive passes and the check is true
                         // at 3. With two indices, a step that still lacks replies is abandoned
                         // after four passes.
-                        sendIndexC = 0;
+                        resendCount = 0;
                         i++;
                     }
                 }
@@ -318,10 +318,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                 // arrives, sleeping 1 ms every fourth pass. It returns null instead of a
                 // dictionary.
                 var receiveResult = true;
-                for (var mm = 0; mm < 20 || receiveResult; mm++)
+                for (var i = 0; i < 20 || receiveResult; i++)
                 {
                     receiveResult = ReceiveCanData();
-                    if (mm % 4 == 0)
+                    if (i % 4 == 0)
                         Thread.Sleep(1);
                 }
                 return null;
@@ -342,14 +342,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                     stopwatchTimeout.Stop();
                     foreach (var waitFinishId in waitFinishIds)
                     {
-                        var receiveByte = CanResultList
+                        var receivedBytes = CanResultList
                             .Where(x => x.Id == waitFinishId && x.Mode == PackageType.Data)
                             .SelectMany(x => x.Data).ToArray();
                         // Logs the partial text received for the id. An id with no frames is
                         // logged only when the timeout exceeds 200 ms.
-                        if (receiveByte.Any())
+                        if (receivedBytes.Any())
                         {
-                            Logger?.LogError($"移液枪#{waitFinishId}收取执行动作返回帧超时Timeout,已收取此枪数据:{Encoding.ASCII.GetString(receiveByte)}", LogEvent.Error);
+                            Logger?.LogError($"移液枪#{waitFinishId}收取执行动作返回帧超时Timeout,已收取此枪数据:{Encoding.ASCII.GetString(receivedBytes)}", LogEvent.Error);
                         }
                         else if (millisecondsTimeout > 200)
                         {
@@ -359,9 +359,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
 
                     // Removes the unfinished ids' frames and puts a single "Timeout" frame for
                     // each of them in their place.
-                    var otherList = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
+                    var keptFrames = CanResultList.Where(x => !waitFinishIds.Contains(x.Id)).ToList();
                     CanResultList = new BlockingCollection<CanFrame>();
-                    foreach (var w in otherList) CanResultList.TryAdd(w);
+                    foreach (var frame in keptFrames) CanResultList.TryAdd(frame);
                     waitFinishIds.ToList().ForEach(x => CanResultList.Add(new CanFrame { Id = x, Data = Encoding.ASCII.GetBytes("Timeout") }));
                     break;
                 }
@@ -380,10 +380,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
                     {
                         // Earlier than that, after 100 ms without progress, remote frames go only
                         // to ids that have a Kick frame but no finished frame.
-                        var hasRemoteIds = CanResultList.Where(x => x.Mode == PackageType.Kick).Select(x => x.Id)
+                        var kickedIds = CanResultList.Where(x => x.Mode == PackageType.Kick).Select(x => x.Id)
                             .ToList(); //发远帧的Id
-                        var erroIds = CanResultList.Where(x => x.IsFinish).Select(x => x.Id).ToList(); // 已经执行完成的Id
-                        var resendIds = hasRemoteIds.Where(x => !erroIds.Contains(x))
+                        var finishedIds = CanResultList.Where(x => x.IsFinish).Select(x => x.Id).ToList(); // 已经执行完成的Id
+                        var resendIds = kickedIds.Where(x => !finishedIds.Contains(x))
                             .ToArray(); // 需要补发等待这些Ip执行完成的发才发Id
                         if (resendIds.Any())
                         {
@@ -406,10 +406,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
 
             // Joins each id's Data frames in list order. Example: "AB" then "CD" gives "AB" + "CD"
             // = "ABCD". With isAllResult false, only frames flagged IsFinish count.
-            var ccc = CanResultList.Where(x => x.Mode == PackageType.Data && (x.IsFinish || isAllResult)).GroupBy(x => x.Id)
+            return CanResultList.Where(x => x.Mode == PackageType.Data && (x.IsFinish || isAllResult)).GroupBy(x => x.Id)
                 .OrderBy(x => x.Key).ToDictionary(k => k.Key,
                     v => Encoding.ASCII.GetString(v.SelectMany(x => x.Data).ToArray()));
-            return ccc;
         }
 
         public async Task<IDictionary<uint, string>> DecodeResultDataAsync(IEnumerable<uint> idList, bool isAllResult = true,
@@ -422,12 +421,12 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.Can
             return await Task.Run(() => DecodeResultData(idList, isAllResult, isKeepReceive, millisecondsTimeout));
         }
 
-        private void SendRemoteFrame(params uint[] pipettelIdList)
+        private void SendRemoteFrame(params uint[] pipetteIds)
         {
             // The id is shifted left by 5 bits and sent with eight zero bytes. Example: id 3 gives
             // 96.
-            foreach (var pipttelId in pipettelIdList)
-                SendData(pipttelId << 5, 1, new byte[8]);
+            foreach (var pipetteId in pipetteIds)
+                SendData(pipetteId << 5, 1, new byte[8]);
         }
         public bool Close(int index = -1)
         {
