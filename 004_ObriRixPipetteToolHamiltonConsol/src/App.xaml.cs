@@ -21,18 +21,16 @@ public partial class App : Application
     }
     public App()
     {
-        
     }
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var moveWindow = new Main5mlWindow(type:DeviceType.Type5ML);
-        moveWindow.Show();
+        var mainWindow = new Main5mlWindow(type: DeviceType.Type5ML);
+        mainWindow.Show();
     }
 
     public MainWindow ShowMainWindow()
     {
-        var moveWindow = new MainWindow(type: DeviceType.Type1ML);
-        return moveWindow;
+        return new MainWindow(type: DeviceType.Type1ML);
     }
 }

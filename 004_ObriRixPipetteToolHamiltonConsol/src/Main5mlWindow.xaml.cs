@@ -21,13 +21,13 @@ namespace ObriRix.PipetteTool.HamiltonConsole
     /// <summary>
     ///     Main5mlWindow.xaml 的交互逻辑
     /// </summary>
-    public partial class Main5mlWindow : Telerik.Windows.Controls.RadWindow
+    public partial class Main5mlWindow : RadWindow
     {
-        private readonly ObriRix.Contract.ICoreService _coreService;
+        private readonly ICoreService _coreService;
         private bool CanClose = true;
         private readonly Dictionary<string, System.Windows.Controls.Control> dictView = new Dictionary<string, System.Windows.Controls.Control>();
 
-        public Main5mlWindow(ICoreService coreService = null,DeviceType type=DeviceType.Type5ML)
+        public Main5mlWindow(ICoreService coreService = null, DeviceType type = DeviceType.Type5ML)
         {
             if (coreService == null)
             {
@@ -57,9 +57,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                       && !sender.Contains("DeviceView") && !sender.Contains("DeviceItem")&&!sender.Contains("Main5mlWindow")
                     && !sender.Contains("Console5mlView") && !sender.Contains("Device5mlView")) return;
                 if (sender.Contains("MainWindowExtensions")) return;
-                var msg =
-                    $"[{logEntity.Crtime:HH:mm:ss.fff}][{logEntity.Level}]: {logEntity.Context}";
-
                 LoggerService loggerService = _coreService.GetServiceInstance<LoggerService>();
 
                 if (CanClose)
@@ -73,8 +70,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             FluentPalette.LoadPreset(FluentPalette.ColorVariation.Light);
             FluentPalette.Palette.FocusThickness = new System.Windows.Thickness(0.2);
             FluentPalette.Palette.FontSize = 14;
-            FluentTheme theme = new FluentTheme();
-            StyleManager.ApplicationTheme = theme;
+            StyleManager.ApplicationTheme = new FluentTheme();
 
             try
             {
@@ -92,7 +88,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 {
                     var pipetteServiceList = coreService.ServiceContainer.AvailableServices
                         .Select(x => x.Value).OfType<PipetteService>().OrderBy(x => x.Name).ToList();
-                   
 
                     foreach (var pipetteItem in pipetteServiceList.Where(pipetteItem => pipetteItem.PipetteList == null))
                     {
@@ -123,7 +118,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
 
             OnInitialized();
 
-            this.PreviewClosed += OnwerApp_PreviewClosed;
+            this.PreviewClosed += OwnerApp_PreviewClosed;
         }
 
         private void LoggerServiceOnBroadcastEvent(object sender, LogEntity entity)
@@ -135,11 +130,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole
         {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             this.Header += $" v{version.Major}.{version.Minor}.{version.Build}";
-            
+
             _coreService.Logger.LogInformation(
                         "此HamiltonTool移液枪调试工具由示例科技有限公司自主开发，仅供内部员工使用。Bug反馈：feedback@tools.example");
-
-
 
             if (!WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(this, "Hamilton5mlConsole"))
                 WeakReferenceMessenger.Default.Register<ShowViewMessage, string>(this,
@@ -153,8 +146,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole
 
         private void OnShowView(object recipient, ShowViewMessage msg)
         {
-
-
             if (msg.ViewType == ViewType.Dialog)
             {
                 RadWindow subwindow = null;
@@ -215,7 +206,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             this.viewContainer.Content = view;
         }
 
-        private void OnwerApp_PreviewClosed(object sender, Telerik.Windows.Controls.WindowPreviewClosedEventArgs e)
+        private void OwnerApp_PreviewClosed(object sender, WindowPreviewClosedEventArgs e)
         {
             if (CanClose)
             {
@@ -226,7 +217,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             }
         }
 
-        private void MainWindow_OnClosed(object sender, Telerik.Windows.Controls.WindowClosedEventArgs e)
+        private void MainWindow_OnClosed(object sender, WindowClosedEventArgs e)
         {
         }
     }

@@ -62,14 +62,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             if (this.Logger != null)
             {
                 var loggerService = this.CoreService.GetServiceInstance<LoggerService>();
-                loggerService.BroadcastEvent += (sender, o) => { if (o is LogEntity o1) LoggerBroadcastAction?.Invoke(o1); };
+                loggerService.BroadcastEvent += (sender, o) => { if (o is LogEntity logEntity) LoggerBroadcastAction?.Invoke(logEntity); };
             }
             else
             {
                 Directory.CreateDirectory("Log");
 
                 var loggerService = new LoggerService();
-                loggerService.BroadcastEvent += (sender, o) => { if (o is LogEntity o1) LoggerBroadcastAction?.Invoke(o1); };
+                loggerService.BroadcastEvent += (sender, o) => { if (o is LogEntity logEntity) LoggerBroadcastAction?.Invoke(logEntity); };
                 Logger = loggerService.InitializeSample(LogLevel.Detail, _databaseLoggerOptions);
                 CoreService.RegisterInstance(loggerService);
                 CoreService.RegisterInstance(Logger);
@@ -133,7 +133,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             foreach (PipetteDevices.Hamilton5mlDevices.PipetteServiceConfig pipetteConfig in pipetteConfigList)
             {
                 Pipette5mlService pipetteService = new Pipette5mlService();
-                 pipetteService.Initialize(CoreService, pipetteConfig);
+                pipetteService.Initialize(CoreService, pipetteConfig);
                 IDictionary<uint, string> validityData = await pipetteService.CheckValidityAsync();
                 if (validityData != null)
                 {
@@ -152,14 +152,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole
         public void LoadDescrInfo()
         {
             List<DescrInfo> descrInfoList = new List<DescrInfo>();
-            string xmlStr = new ObriRix.Utility.Files.FileDirectory().Read("DescrInfo.xml");
+            string xmlStr = new FileDirectory().Read("DescrInfo.xml");
             XElement xElements = XElement.Parse(xmlStr);
             var descrInfos = xElements.Elements();
             foreach (var xEle in descrInfos)
             {
-                var key = xEle.Attribute("key")?.Value.ToString();
-                var tag = xEle.Attribute("tag")?.Value.ToString();
-                var descr = xEle.Attribute("descr")?.Value.ToString();
+                var key = xEle.Attribute("key")?.Value;
+                var tag = xEle.Attribute("tag")?.Value;
+                var descr = xEle.Attribute("descr")?.Value;
 
                 descrInfoList.Add(new DescrInfo { Key = key, Tag = tag, Descr = descr });
             }

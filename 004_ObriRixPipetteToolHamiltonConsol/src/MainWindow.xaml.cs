@@ -51,28 +51,24 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                     && sender.Contains("Console5mlView") == false && sender.Contains("Device5mlView") == false)
                     return;
                 if (sender.Contains("MainWindowExtensions")) return;
-                var para = $"[{logEntity.Crtime:HH:mm:ss.fff}][{logEntity.Level}]: {logEntity.Context}";
-                var s = _coreService.GetServiceInstance<LoggerService>();
+                var loggerService = _coreService.GetServiceInstance<LoggerService>();
                 if (CanClose)
-                    LoggerServiceOnBroadcastEvent(s, logEntity);
+                    LoggerServiceOnBroadcastEvent(loggerService, logEntity);
                 else
                     this.Dispatcher.Invoke(() =>
                     {
                         this.txtLog.Show(logEntity);
                     });
-                this.txtLog.LoggerService = s;
+                this.txtLog.LoggerService = loggerService;
             };
             this._coreService = MainService.Instance.CoreService;
-            Telerik.Windows.Controls.FluentPalette.LoadPreset(Telerik.Windows.Controls.FluentPalette.ColorVariation.Light);
+            FluentPalette.LoadPreset(FluentPalette.ColorVariation.Light);
 
-            Telerik.Windows.Controls.FluentPalette.Palette.FocusThickness = new Thickness(0.2);
-            Telerik.Windows.Controls.FluentPalette.Palette.FontSize = 14;
-            var theme = new Telerik.Windows.Controls.FluentTheme();
-            Telerik.Windows.Controls.StyleManager.ApplicationTheme = theme;
+            FluentPalette.Palette.FocusThickness = new Thickness(0.2);
+            FluentPalette.Palette.FontSize = 14;
+            StyleManager.ApplicationTheme = new FluentTheme();
             try
             {
-
-
                 InitializeComponent();
 
                 DataContext = new ViewModelLocator().MainWM;
@@ -81,7 +77,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
             {
                 _coreService.Logger.LogException(ex, "窗口初始化失败");
                 throw;
-           }
+            }
 
             if (coreService != null)
             {
@@ -89,14 +85,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 {
                     var pipetteServiceList = coreService.ServiceContainer.AvailableServices.Select(x => x.Value).OfType<PipetteService>().OrderBy(x => x.Name).ToList();
                     foreach (var pipetteItem in pipetteServiceList.Where(pipetteItem => pipetteItem.PipetteList == null))
-                        pipetteItem.PipetteList = new List<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices.CanDevice.PipetteItem>();
+                        pipetteItem.PipetteList = new List<PipetteDevices.HamiltonDevices.CanDevice.PipetteItem>();
                     MainService.Instance.PipetteServiceList = pipetteServiceList;
                 }
                 else
                 {
                     var pipetteServiceList = coreService.ServiceContainer.AvailableServices.Select(x => x.Value).OfType<Pipette5mlService>().OrderBy(x => x.Name).ToList();
                     foreach (var pipetteItem in pipetteServiceList.Where(pipetteItem => pipetteItem.PipetteList == null))
-                        pipetteItem.PipetteList = new List<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.CanDevice.PipetteItem>();
+                        pipetteItem.PipetteList = new List<PipetteDevices.Hamilton5mlDevices.CanDevice.PipetteItem>();
                     _coreService.Logger.LogInformation($"获取到 pipetteServiceList 服务共{pipetteServiceList.Count}个");
                     MainService.Instance.Pipette5mlServiceList = pipetteServiceList;
                 }
@@ -107,7 +103,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
                 this._coreService.ServiceContainer.RegisterInstance(dialog);
             }
             OnInitialized();
-            PreviewClosed += OnwerApp_PreviewClosed;
+            PreviewClosed += OwnerApp_PreviewClosed;
         }
 
         private void LoggerServiceOnBroadcastEvent(object sender, LogEntity entity)
@@ -122,8 +118,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole
 
         private void OnInitialized()
         {
-            var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            Header += $" v{v.Major}.{v.Minor}.{v.Build}";
+            var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            Header += $" v{version.Major}.{version.Minor}.{version.Build}";
             this._coreService.Logger.LogInformation("此HamiltonTool移液枪调试工具由示例公司自主开发，仅供内部员工使用。Bug反馈：feedback@tools.example");
             var registered = WeakReferenceMessenger.Default.IsRegistered<ShowViewMessage, string>(this, "HamiltonConsole");
             if (!registered)
@@ -188,7 +184,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole
         private Dictionary<string, Control> dictView = new Dictionary<string, Control>();
 
 
-        private void OnwerApp_PreviewClosed(object sender, WindowPreviewClosedEventArgs e)
+        private void OwnerApp_PreviewClosed(object sender, WindowPreviewClosedEventArgs e)
         {
             if (CanClose)
             {
