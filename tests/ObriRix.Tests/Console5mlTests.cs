@@ -51,7 +51,7 @@ public class Console5mlTests
     {
         _console.ConsoleConfig.ZDistanceValue = 21000;
         await _console.MoveDistanceCommand.ExecuteAsync(null);
-        var log = await Program.Logged(() => _console.QreryCommand.ExecuteAsync("rz"));
+        var log = await Program.Logged(() => _console.QueryCommand.ExecuteAsync("rz"));
         Assert.Contains("查询Z轴高度位置反馈:[1, RZid0001er00rz21000],[2, RZid0002er00rz21000]", log);
     }
 

@@ -25,7 +25,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
 {
     public class Console5mlViewModel : ViewModelBaseEx
     {
-        public ObriRix.PipetteTool.HamiltonConsole.Models.Console5mlConfig ConsoleConfig { get; set; } = new ObriRix.PipetteTool.HamiltonConsole.Models.Console5mlConfig();
+        public Console5mlConfig ConsoleConfig { get; set; } = new Console5mlConfig();
 
         private MainService mainService
         {
@@ -34,9 +34,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
 
         private IDictionary<uint, string> _pressureCurveInfo = new Dictionary<uint, string>();
 
-        public IList<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.CanDevice.PipetteItem> PipetteList { get; set; }
+        public IList<PipetteDevices.Hamilton5mlDevices.CanDevice.PipetteItem> PipetteList { get; set; }
 
-        public IList<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.TipType> TipTypeList { get; set; }
+        public IList<TipType> TipTypeList { get; set; }
 
         public string DrainageJson { get; set; }
 
@@ -46,10 +46,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         {
             get
             {
-                return new List<SuckTypeClass> { 
-                    new SuckTypeClass { Code=1, Name = "固定位置", Descrition = "固定位置" ,CmdCode="MG" },
-                    new SuckTypeClass { Code=2, Name = "压力探测", Descrition = "压力探测" ,CmdCode="ME" },
-                    new SuckTypeClass { Code=3, Name = "电容探测", Descrition = "电容探测" ,CmdCode="MA" }
+                return new List<SuckTypeClass> {
+                    new SuckTypeClass { Code=1, Name = "固定位置", Description = "固定位置" ,CmdCode="MG" },
+                    new SuckTypeClass { Code=2, Name = "压力探测", Description = "压力探测" ,CmdCode="ME" },
+                    new SuckTypeClass { Code=3, Name = "电容探测", Description = "电容探测" ,CmdCode="MA" }
                 };
             }
         }
@@ -58,8 +58,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             get
             {
                 return new List<SuckTypeClass> {
-                    new SuckTypeClass { Code=1, Name = "分液", Descrition = "分液" ,CmdCode="ML" },
-                    new SuckTypeClass { Code=2, Name = "一吸多分", Descrition = "一吸多分" ,CmdCode="MH" },
+                    new SuckTypeClass { Code=1, Name = "分液", Description = "分液" ,CmdCode="ML" },
+                    new SuckTypeClass { Code=2, Name = "一吸多分", Description = "一吸多分" ,CmdCode="MH" },
                 };
             }
         }
@@ -72,7 +72,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         {
             public int Code { get; set; }
             public string Name { get; set; }
-            public string Descrition { get; set; }
+            public string Description { get; set; }
             public string CmdCode { get; set; }
         }
 
@@ -80,7 +80,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         {
             public string Name { get; set; }
             public uint Value { get; set; }
-            public string Descrition { get; set; }
+            public string Description { get; set; }
             public double MinNumber { get; set; }
             public double MaxNumber { get; set; }
             public int Index { get; set; }
@@ -89,8 +89,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         protected override void LoadDatas()
         {
             base.LoadDatas();
-            var tipTypeJson = new PipetteDictionary();
-            TipTypeList = tipTypeJson.LoadTipTypeList();
+            var pipetteDictionary = new PipetteDictionary();
+            TipTypeList = pipetteDictionary.LoadTipTypeList();
             OnRefreshSelectedDeviceList();
             OnPropertyChanged(string.Empty);
         }
@@ -112,7 +112,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         public IAsyncRelayCommand DrainageFluidV2Command { get; set; }
         public IAsyncRelayCommand<object> PressureCurveCommand { get; set; }
 
-        public IAsyncRelayCommand<string> QreryCommand { get; set; }
+        public IAsyncRelayCommand<string> QueryCommand { get; set; }
 
         public IRelayCommand DescSuckFluidCommand { get; set; }
         public IRelayCommand<string> ChangeTypeCommand { get; set; }
@@ -133,7 +133,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             DrainageFluidCommand = new AsyncRelayCommand(OnDrainageFluid);
             DrainageFluidV2Command = new AsyncRelayCommand(OnDrainageFluidV2);
             PressureCurveCommand = new AsyncRelayCommand<object>(OnPressureCurve);
-            QreryCommand = new AsyncRelayCommand<string>(OnQrery);
+            QueryCommand = new AsyncRelayCommand<string>(OnQuery);
 
 
             DescSuckFluidCommand = new RelayCommand(OnDescSuckFluidWindow);
@@ -161,11 +161,10 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 if (pi.Name == "CmdCode") continue;
                 var item = objList.FirstOrDefault(x => x.Name == pi.Name);
                 if (item is null) continue;
-                var matVal = item.Value;
-                var t = matVal.GetType();
-                if (t == pi.PropertyType)
+                var value = item.Value;
+                if (value.GetType() == pi.PropertyType)
                 {
-                    pi.SetValue(obj, matVal, null);
+                    pi.SetValue(obj, value, null);
                 }
             }
 
@@ -182,22 +181,18 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 var name = pi.Name;
                 if (name == "CmdCode") continue;
                 uint val = uint.Parse(pi.GetValue(obj).ToString());
-                var sv = pi.GetCustomAttributes(true).OfType<NumericAttribute>();
-                var nameAttr = pi.GetCustomAttributes(true).OfType<NumericAttribute>().First();
-                if (sv.Count() > 1)
-                    nameAttr = sv.First(x => x.Name == attributeName.ToUpper());
-                double max = nameAttr.Maximum;
-                double min = nameAttr.Minimum;
-                string descr = nameAttr.Descr;
-                int idx = nameAttr.Index;
+                var numericAttributes = pi.GetCustomAttributes(true).OfType<NumericAttribute>();
+                var numericAttribute = pi.GetCustomAttributes(true).OfType<NumericAttribute>().First();
+                if (numericAttributes.Count() > 1)
+                    numericAttribute = numericAttributes.First(x => x.Name == attributeName.ToUpper());
                 paramList.Add(new ParamEntity
                 {
                     Name = name,
                     Value = val,
-                    Descrition = descr,
-                    Index = idx,
-                    MaxNumber = max,
-                    MinNumber = min
+                    Description = numericAttribute.Descr,
+                    Index = numericAttribute.Index,
+                    MaxNumber = numericAttribute.Maximum,
+                    MinNumber = numericAttribute.Minimum
                 });
             }
 
@@ -214,19 +209,19 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                     case "suck":
                         {
                             json = SuckJson;
-                            var sobj = JsonHelper.FromJson<dynamic>(json);
-                            var suckTypeItem = SuckTypeList.FirstOrDefault(x => x.CmdCode == sobj.CmdCode.ToString());
+                            var suckObject = JsonHelper.FromJson<dynamic>(json);
+                            var suckTypeItem = SuckTypeList.FirstOrDefault(x => x.CmdCode == suckObject.CmdCode.ToString());
                             ConsoleConfig.SuckFluidConfig.SuckType = suckTypeItem.Code;
                             switch (suckTypeItem.CmdCode)
                             {
                                 case "MG":
-                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMg = JsonHelper.FromJson<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMg>(json);
+                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMg = JsonHelper.FromJson<SuckFluidByMg>(json);
                                     break;
                                 case "ME":
-                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMe = JsonHelper.FromJson<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMe>(json);
+                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMe = JsonHelper.FromJson<SuckFluidByMe>(json);
                                     break;
                                 case "MA":
-                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMa = JsonHelper.FromJson<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMa>(json);
+                                    ConsoleConfig.SuckFluidConfig.SuckFluidByMa = JsonHelper.FromJson<SuckFluidByMa>(json);
                                     break;
                             }
                             break;
@@ -234,16 +229,16 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                     case "drainage":
                         {
                             json = DrainageJson;
-                            var dobj = JsonHelper.FromJson<dynamic>(json);
-                            var matItem = DrainageTypeList.FirstOrDefault(x => x.CmdCode == dobj.CmdCode.ToString());
-                            ConsoleConfig.DrainageFluidConfig.DrainageType = matItem.Code;
-                            switch (matItem.CmdCode)
+                            var drainageObject = JsonHelper.FromJson<dynamic>(json);
+                            var drainageTypeItem = DrainageTypeList.FirstOrDefault(x => x.CmdCode == drainageObject.CmdCode.ToString());
+                            ConsoleConfig.DrainageFluidConfig.DrainageType = drainageTypeItem.Code;
+                            switch (drainageTypeItem.CmdCode)
                             {
                                 case "ML":
-                                    ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl = JsonHelper.FromJson<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMl>(json);
+                                    ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl = JsonHelper.FromJson<DrainageFluidByMl>(json);
                                     break;
                                 case "MH":
-                                    ConsoleConfig.DrainageFluidConfig.DrainageFluidByMh = JsonHelper.FromJson<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMh>(json);
+                                    ConsoleConfig.DrainageFluidConfig.DrainageFluidByMh = JsonHelper.FromJson<DrainageFluidByMh>(json);
                                     break;
                             }
                             break;
@@ -269,27 +264,27 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                     switch (ConsoleConfig.SuckFluidConfig.SuckType)
                     {
                         case 1:
-                            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMg>(ConsoleConfig.SuckFluidConfig.SuckFluidByMg);
+                            objList = GetPropertiesByEntity<SuckFluidByMg>(ConsoleConfig.SuckFluidConfig.SuckFluidByMg);
                             break;
                         case 2:
-                            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMe>(ConsoleConfig.SuckFluidConfig.SuckFluidByMe);
+                            objList = GetPropertiesByEntity<SuckFluidByMe>(ConsoleConfig.SuckFluidConfig.SuckFluidByMe);
                             break;
                         case 3:
-                            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMa>(ConsoleConfig.SuckFluidConfig.SuckFluidByMa);
+                            objList = GetPropertiesByEntity<SuckFluidByMa>(ConsoleConfig.SuckFluidConfig.SuckFluidByMa);
                             break;
                     }
                     SuckParamEntities = new ObservableCollection<ParamEntity>(objList);
                     OnPropertyChanged("SuckParamEntities");
                     break;
                 case "drainage":
-                    var matItem = DrainageTypeList.FirstOrDefault(x => x.Code == ConsoleConfig.DrainageFluidConfig.DrainageType);
+                    var drainageTypeItem = DrainageTypeList.FirstOrDefault(x => x.Code == ConsoleConfig.DrainageFluidConfig.DrainageType);
                     switch (ConsoleConfig.DrainageFluidConfig.DrainageType)
                     {
                         case 1:
-                            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMl>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl, matItem.CmdCode);
+                            objList = GetPropertiesByEntity<DrainageFluidByMl>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl, drainageTypeItem.CmdCode);
                             break;
                         case 2:
-                            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMh>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMh, matItem.CmdCode);
+                            objList = GetPropertiesByEntity<DrainageFluidByMh>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMh, drainageTypeItem.CmdCode);
                             break;
                     }
                     DrainageParamEntities = new ObservableCollection<ParamEntity>(objList);
@@ -301,11 +296,11 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
 
         void OnDescSuckFluidWindow()
         {
-            var objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMa>(ConsoleConfig.SuckFluidConfig.SuckFluidByMa);
+            var objList = GetPropertiesByEntity<SuckFluidByMa>(ConsoleConfig.SuckFluidConfig.SuckFluidByMa);
             SuckParamEntities = new ObservableCollection<ParamEntity>(objList);
 
-            var mt = DrainageTypeList.First(x => x.Code == ConsoleConfig.DrainageFluidConfig.DrainageType);
-            objList = GetPropertiesByEntity<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMl>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl, mt.CmdCode);
+            var drainageTypeItem = DrainageTypeList.First(x => x.Code == ConsoleConfig.DrainageFluidConfig.DrainageType);
+            objList = GetPropertiesByEntity<DrainageFluidByMl>(ConsoleConfig.DrainageFluidConfig.DrainageFluidByMl, drainageTypeItem.CmdCode);
             DrainageParamEntities = new ObservableCollection<ParamEntity>(objList);
             WeakReferenceMessenger.Default.Send(new ShowViewMessage("DescSuckFluidWiondow")
             {
@@ -317,7 +312,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         private async Task OnInitialize(string arg)
         {
             if (ConsoleConfig is null) throw new NullReferenceException(nameof(ConsoleConfig));
-            var config = ConsoleConfig;
             var cmdName = "";
             if (arg == "Zaxis") cmdName = "Z轴初始化";
             else if (arg == "Pump") cmdName = "泵初始化";
@@ -344,7 +338,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                     resultdict = await pipetteService.InitSqueezer(idArray);
                     Logger.LogInformation($"{cmdName}反馈:" + string.Join(",", resultdict));
                 }
-                resultdict = null;
             }
         }
         private async Task OnMoveDistance()
@@ -395,15 +388,15 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             switch (config.SuckFluidConfig.SuckType)
             {
                 case 1:
-                    config.SuckFluidConfig.SuckFluidByMg = GetEntityByProperties<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMg>(SuckParamEntities);
+                    config.SuckFluidConfig.SuckFluidByMg = GetEntityByProperties<SuckFluidByMg>(SuckParamEntities);
                     json = JsonHelper.ToJson(config.SuckFluidConfig.SuckFluidByMg);
                     break;
                 case 2:
-                    config.SuckFluidConfig.SuckFluidByMe = GetEntityByProperties<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMe>(SuckParamEntities);
+                    config.SuckFluidConfig.SuckFluidByMe = GetEntityByProperties<SuckFluidByMe>(SuckParamEntities);
                     json = JsonHelper.ToJson(config.SuckFluidConfig.SuckFluidByMe);
                     break;
                 case 3:
-                    config.SuckFluidConfig.SuckFluidByMa = GetEntityByProperties<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.SuckFluidByMa>(SuckParamEntities);
+                    config.SuckFluidConfig.SuckFluidByMa = GetEntityByProperties<SuckFluidByMa>(SuckParamEntities);
                     json = JsonHelper.ToJson(config.SuckFluidConfig.SuckFluidByMa);
                     break;
             }
@@ -443,11 +436,11 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             switch (config.DrainageFluidConfig.DrainageType)
             {
                 case 1:
-                    config.DrainageFluidConfig.DrainageFluidByMl = GetEntityByProperties<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMl>(DrainageParamEntities);
+                    config.DrainageFluidConfig.DrainageFluidByMl = GetEntityByProperties<DrainageFluidByMl>(DrainageParamEntities);
                     json = JsonHelper.ToJson(config.DrainageFluidConfig.DrainageFluidByMl);
                     break;
                 case 2:
-                    config.DrainageFluidConfig.DrainageFluidByMh = GetEntityByProperties<ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.DrainageFluidByMh>(DrainageParamEntities);
+                    config.DrainageFluidConfig.DrainageFluidByMh = GetEntityByProperties<DrainageFluidByMh>(DrainageParamEntities);
                     json = JsonHelper.ToJson(config.DrainageFluidConfig.DrainageFluidByMh);
                     break;
             }
@@ -480,8 +473,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
         private async Task OnPressureCurve(object args)
         {
             var cmdName = args.ToString() ?? "";
-            ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.Hamilton5mlDevices.Pipette5mlService service = null;
-            uint Id = 0;
+            Pipette5mlService service = null;
+            uint id = 0;
             int count = 0;
 
             foreach (var pipetteService in mainService.Pipette5mlServiceList)
@@ -491,7 +484,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 {
                     service = pipetteService;
                     count += idArray.Length;
-                    Id = idArray.FirstOrDefault();
+                    id = idArray.FirstOrDefault();
                 }
             }
 
@@ -507,7 +500,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             if (service is null) return;
             if (string.Equals(args.ToString(), "start", StringComparison.CurrentCultureIgnoreCase))
             {
-                _pressureCurveInfo = await service.OnPressureCurve(new uint[] { Id });
+                _pressureCurveInfo = await service.OnPressureCurve(new uint[] { id });
             }
             else if (string.Equals(args.ToString(), "read", StringComparison.CurrentCultureIgnoreCase))
             {
@@ -519,7 +512,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                     {
                         for (var i = 5000 - startPressureCurveIndex; i < 5000; i += 50)
                         {
-                            var curveData = (await service.ReadPressureCurve(i, new uint[] { Id }));
+                            var curveData = await service.ReadPressureCurve(i, new uint[] { id });
                             mainService.CoreService.Logger.LogInformation($"读取压力曲线.枪:#{item.Key}>Data:" + string.Join(",", curveData));
                             if (curveData.TryGetValue(item.Key, out var data))
                                 sb.AppendLine(data);
@@ -539,7 +532,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             }
         }
 
-        private async Task OnQrery(string args)
+        private async Task OnQuery(string args)
         {
             var queryParameter = (QueryParameter)Enum.Parse(typeof(QueryParameter), args, true);
             var cmdName = new AttributeHelper().GetAttributeOfType<DescriptionAttribute>(queryParameter).Description;

@@ -196,7 +196,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             {
                 var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, "Z轴初始化");
                 if (idArray.Length == 0) { continue; }
-                var resultdict = await pipetteService.InitZaxis(idArray);
+                await pipetteService.InitZaxis(idArray);
             }
         }
 
@@ -210,7 +210,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             {
                 var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, "泵初始化");
                 if (idArray.Length == 0) { continue; }
-                var resultdict = await pipetteService.InitPump(idArray);
+                await pipetteService.InitPump(idArray);
             }
         }
 
@@ -225,7 +225,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             {
                 var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, "查询Z轴高度");
                 if (idArray.Length == 0) { continue; }
-                var resultdict = await pipetteService.ReadZdistance(idArray);
+                await pipetteService.ReadZdistance(idArray);
             }
         }
 
@@ -252,7 +252,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, "吸液开始");
                 if (idArray.Length == 0) { continue; }
 
-                var resultData = await pipetteService.SuckFluid(cfg.Volume, cfg.FluidCode, cfg.PositionValue, cfg.FluidTankCode, cfg.PlatformCode, cfg.IsFixedProbe ? 1U : 0U, true, idArray);
+                await pipetteService.SuckFluid(cfg.Volume, cfg.FluidCode, cfg.PositionValue, cfg.FluidTankCode, cfg.PlatformCode, cfg.IsFixedProbe ? 1U : 0U, true, idArray);
             }
         }
 
@@ -266,21 +266,21 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
             {
                 var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, "分液开始");
                 if (idArray.Length == 0) { continue; }
-                var resultData = await pipetteService.DrainageFluid(cfg.Volume, cfg.FluidCode, cfg.PositionValue, cfg.FluidTankCode, cfg.PlatformCode, cfg.IsFixedProbe ? 1U : 0U, true, idArray);
+                await pipetteService.DrainageFluid(cfg.Volume, cfg.FluidCode, cfg.PositionValue, cfg.FluidTankCode, cfg.PlatformCode, cfg.IsFixedProbe ? 1U : 0U, true, idArray);
             }
         }
 
         private void OnTransferRight()
         {
-            var sucket = ConsoleConfig.SuckFluidConfig;
+            var suckConfig = ConsoleConfig.SuckFluidConfig;
             var drain = new SuckDrainageFluidConfig
             {
                 IsFixedProbe = ConsoleConfig.DrainageFluidConfig.IsFixedProbe,
-                Volume = sucket.Volume,
-                FluidCode = sucket.FluidCode,
-                PositionValue = sucket.PositionValue,
-                PlatformCode = sucket.PlatformCode,
-                FluidTankCode = sucket.FluidTankCode
+                Volume = suckConfig.Volume,
+                FluidCode = suckConfig.FluidCode,
+                PositionValue = suckConfig.PositionValue,
+                PlatformCode = suckConfig.PlatformCode,
+                FluidTankCode = suckConfig.FluidTankCode
             };
 
             ConsoleConfig.DrainageFluidConfig = drain;
@@ -320,7 +320,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 {
                     var (sn, idArray) = GetIdArray(pipetteService.Config.DeviceIndex, description);
                     if (idArray.Length == 0) { continue; }
-                    var resultdict = await pipetteService.ReadParameter(queryParameter, idArray);
+                    await pipetteService.ReadParameter(queryParameter, idArray);
                 }
             }
         }

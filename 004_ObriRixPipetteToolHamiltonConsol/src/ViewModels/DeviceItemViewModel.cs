@@ -149,13 +149,13 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
         {
             #region 吸液校准数据
 
-            SuckCalibrationCurveItemList = _suckCalibrationCurveItemList.Where(x => x.PointNum <= 8 && x.CurveType != CurveType.Other).OrderBy(x => (int)x.CurveType).ThenBy(x => x.PointNum).ToList();
+            SuckCalibrationCurveItemList = _suckCalibrationCurveItemList.Where(x => x.PointNum <= 8 && x.CurveType != CurveType.Other).OrderBy(x => x.CurveType).ThenBy(x => x.PointNum).ToList();
 
             #endregion
 
             #region 排液校准数据
 
-            DrainageCalibrationCurveItemList = _drainageCalibrationCurveItemList.Where(x => x.PointNum <= 8 && x.CurveType != CurveType.Other).OrderBy(x => (int)x.CurveType).ThenBy(x => x.PointNum).ToList();
+            DrainageCalibrationCurveItemList = _drainageCalibrationCurveItemList.Where(x => x.PointNum <= 8 && x.CurveType != CurveType.Other).OrderBy(x => x.CurveType).ThenBy(x => x.PointNum).ToList();
 
             #endregion
 
@@ -302,17 +302,17 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                 var cmd = "GEgg" + liquidCode;
 
                 var resultData = await pipette.QueryCommandAsync(cmd);
-                var resluList = resultData[pipetteId].Split(new string[] { " ", "ck" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                resluList.RemoveAt(0);
-                var resluList1 = resluList.Select((x, index) => $"{index}.{x}").ToList();
+                var resultList = resultData[pipetteId].Split(new string[] { " ", "ck" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                resultList.RemoveAt(0);
+                var numberedList = resultList.Select((x, index) => $"{index}.{x}").ToList();
 
-                Logger.LogInformation("吸液校准曲线读取:" + string.Join(",", resluList1));
+                Logger.LogInformation("吸液校准曲线读取:" + string.Join(",", numberedList));
 
-                var errNumList = Enumerable.Range(0, resluList.Count).Where(x => x % 2 == 0 && int.Parse(resluList[x]) % 5 != 0).ToList();
+                var errNumList = Enumerable.Range(0, resultList.Count).Where(x => x % 2 == 0 && int.Parse(resultList[x]) % 5 != 0).ToList();
                 if (!errNumList.Any())
                 {
-                    var points = Enumerable.Range(0, resluList.Count).Where(x => x % 2 == 0).Select(x => int.Parse(resluList[x])).ToList();
-                    var values = Enumerable.Range(0, resluList.Count).Where(x => x % 2 == 1).Select(x => int.Parse(resluList[x])).ToList();
+                    var points = Enumerable.Range(0, resultList.Count).Where(x => x % 2 == 0).Select(x => int.Parse(resultList[x])).ToList();
+                    var values = Enumerable.Range(0, resultList.Count).Where(x => x % 2 == 1).Select(x => int.Parse(resultList[x])).ToList();
 
                     for (int i = 0; i < points.Count; i++)
                     {
@@ -350,14 +350,14 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                 var cmd = "GSgv" + liquidCode;
 
                 var resultData = await pipette.QueryCommandAsync(cmd);
-                var resluList = resultData[pipetteId].Split(new string[] { " ", "vv" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                resluList.RemoveAt(0);
-                var resluList1 = resluList.Select((x, index) => $"{index}.{x}").ToList();
+                var resultList = resultData[pipetteId].Split(new string[] { " ", "vv" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                resultList.RemoveAt(0);
+                var numberedList = resultList.Select((x, index) => $"{index}.{x}").ToList();
 
-                Logger.LogInformation("吸液阈值读取:" + string.Join(",", resluList1));
+                Logger.LogInformation("吸液阈值读取:" + string.Join(",", numberedList));
 
-                var okk = resluList.Count >= 35 && resluList.Where((x, index) => index % 4 == 3).All(x => new[] { "0", "1" }.Contains(x));
-                if (okk)
+                var isValid = resultList.Count >= 35 && resultList.Where((x, index) => index % 4 == 3).All(x => new[] { "0", "1" }.Contains(x));
+                if (isValid)
                 {
                     int i = 0;
                     var volume = 0;
@@ -384,7 +384,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                         if (curveClotItem != null)
                         {
                             curveClotItem.Volume = volume;
-                            curveClotItem.Value = int.Parse(resluList[i * 4]);
+                            curveClotItem.Value = int.Parse(resultList[i * 4]);
                         }
                         #endregion
 
@@ -393,7 +393,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                         if (curveVaccumItem != null)
                         {
                             curveVaccumItem.Volume = volume;
-                            curveVaccumItem.Value = int.Parse(resluList[i * 4 + 1]);
+                            curveVaccumItem.Value = int.Parse(resultList[i * 4 + 1]);
                         }
                         #endregion
 
@@ -402,7 +402,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                         if (curveAirBubbleItem != null)
                         {
                             curveAirBubbleItem.Volume = volume;
-                            curveAirBubbleItem.Value = int.Parse(resluList[i * 4 + 2]);
+                            curveAirBubbleItem.Value = int.Parse(resultList[i * 4 + 2]);
                         }
                         #endregion
 
@@ -413,7 +413,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                             if (curveOtherItem != null)
                             {
                                 curveOtherItem.Volume = volume;
-                                curveOtherItem.Value = int.Parse(resluList[i * 4 + 3]);
+                                curveOtherItem.Value = int.Parse(resultList[i * 4 + 3]);
                             }
                         }
 
@@ -435,16 +435,16 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                 var cmd = "GIgh" + liquidCode;//GIgh00 cl 00000 99999
 
                 var resultData = await pipette.QueryCommandAsync(cmd);
-                var resluList = resultData[pipetteId].Split(new string[] { " ", "cl" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                resluList.RemoveAt(0);
-                var resluList1 = resluList.Select((x, index) => $"{index}.{x}").ToList();
+                var resultList = resultData[pipetteId].Split(new string[] { " ", "cl" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                resultList.RemoveAt(0);
+                var numberedList = resultList.Select((x, index) => $"{index}.{x}").ToList();
 
-                Logger.LogInformation("分液校准曲线读取:" + string.Join(",", resluList1));
+                Logger.LogInformation("分液校准曲线读取:" + string.Join(",", numberedList));
 
-                if (resluList1.Count == 8 * 2 && !Enumerable.Range(0, resluList.Count).Any(x => x % 2 == 0 && int.Parse(resluList[x]) % 5 != 0))
+                if (numberedList.Count == 8 * 2 && !Enumerable.Range(0, resultList.Count).Any(x => x % 2 == 0 && int.Parse(resultList[x]) % 5 != 0))
                 {
-                    var points = Enumerable.Range(0, resluList.Count).Where(x => x % 2 == 0).Select(x => int.Parse(resluList[x])).ToList();
-                    var values = Enumerable.Range(0, resluList.Count).Where(x => x % 2 == 1).Select(x => int.Parse(resluList[x])).ToList();
+                    var points = Enumerable.Range(0, resultList.Count).Where(x => x % 2 == 0).Select(x => int.Parse(resultList[x])).ToList();
+                    var values = Enumerable.Range(0, resultList.Count).Where(x => x % 2 == 1).Select(x => int.Parse(resultList[x])).ToList();
 
                     for (int i = 0; i < points.Count; i++)
                     {
@@ -472,14 +472,14 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                 var cmd = "GWgp" + liquidCode;//GWgp00 ww 0 99999 1 ww 0 99999 0 ww 0 99999 1 - ww 0 99999 1 ww 0 99999 0 - ww 0 99999 1 ww 0 99999 0 -
 
                 var resultData = await pipette.QueryCommandAsync(cmd);
-                var resluList = resultData[pipetteId].Split(new string[] { " ", "ww" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                resluList.RemoveAt(0);
-                var resluList1 = resluList.Select((x, index) => $"{index}.{x}").ToList();
+                var resultList = resultData[pipetteId].Split(new string[] { " ", "ww" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                resultList.RemoveAt(0);
+                var numberedList = resultList.Select((x, index) => $"{index}.{x}").ToList();
 
-                Logger.LogInformation("分液阈值读取:" + string.Join(",", resluList1));
+                Logger.LogInformation("分液阈值读取:" + string.Join(",", numberedList));
 
-                var errNumList = Enumerable.Range(0, resluList.Count).Where(x => x % 3 == 2).Select(x => resluList[x]).Where(x => !new[] { "0", "1" }.Contains(x)).ToList();
-                if (errNumList.Count == 0 && resluList.Count >= 26)
+                var errNumList = Enumerable.Range(0, resultList.Count).Where(x => x % 3 == 2).Select(x => resultList[x]).Where(x => !new[] { "0", "1" }.Contains(x)).ToList();
+                if (errNumList.Count == 0 && resultList.Count >= 26)
                 {
                     int i = 0;
                     var volume = 0;
@@ -505,7 +505,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                         if (curveClotItem != null)
                         {
                             curveClotItem.Volume = volume;
-                            curveClotItem.Value = int.Parse(resluList[i * 3]);
+                            curveClotItem.Value = int.Parse(resultList[i * 3]);
                         }
                         #endregion
 
@@ -514,7 +514,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                         if (curveAirBubbleItem != null)
                         {
                             curveAirBubbleItem.Volume = volume;
-                            curveAirBubbleItem.Value = int.Parse(resluList[i * 3 + 1]);
+                            curveAirBubbleItem.Value = int.Parse(resultList[i * 3 + 1]);
                         }
                         #endregion
 
@@ -525,7 +525,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
                             if (curveOtherItem != null)
                             {
                                 curveOtherItem.Volume = volume;
-                                curveOtherItem.Value = int.Parse(resluList[i * 3 + 2]);
+                                curveOtherItem.Value = int.Parse(resultList[i * 3 + 2]);
                             }
                         }
 
@@ -602,8 +602,7 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
             {
                 var liquidCmd = LiquidConfig.GetCommandLine();
 
-                var resultData = await pipette.QueryCommandAsync(liquidCmd);
-
+                await pipette.QueryCommandAsync(liquidCmd);
             }
             #endregion
 
@@ -621,11 +620,11 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
 
             Logger.LogInformation($"设置吸液校准点开始..");
             var cmd = "";
-            var useList = _suckCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
-            if (useList.Count >= 8)
+            var suckCurveList = _suckCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
+            if (suckCurveList.Count >= 8)
             {
-                cmd = "GGgg" + liquidCode + "ck" + string.Join(" ", useList);
-                var r = await pipette.QueryCommandAsync(cmd);
+                cmd = "GGgg" + liquidCode + "ck" + string.Join(" ", suckCurveList);
+                await pipette.QueryCommandAsync(cmd);
             }
 
             #endregion
@@ -637,21 +636,21 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
             Logger.LogInformation($"设置吸液阈值开始..");
             cmd = "";
 
-            var ss = new List<string>();
+            var suckTriggerList = new List<string>();
 
             foreach (var group in _suckCalibrationCurveItemList.OrderBy(x => x.PointNum).GroupBy(x => x.PointNum))
             {
-                ss.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Clot)?.Value.PadLeft(4));
-                ss.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Vaccum)?.Value.PadLeft(4));
-                ss.Add(group.FirstOrDefault(x => x.CurveType == CurveType.AirBubble)?.Value.PadLeft(4));
+                suckTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Clot)?.Value.PadLeft(4));
+                suckTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Vaccum)?.Value.PadLeft(4));
+                suckTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.AirBubble)?.Value.PadLeft(4));
 
                 if (group.Key <= 8)
-                    ss.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Other)?.Value.PadLeft(1));
+                    suckTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Other)?.Value.PadLeft(1));
             }
-            if (ss.Count >= 8)
+            if (suckTriggerList.Count >= 8)
             {
-                cmd = "GQgv" + liquidCode + "vv" + string.Join(" ", ss);
-                var r = await pipette.QueryCommandAsync(cmd);
+                cmd = "GQgv" + liquidCode + "vv" + string.Join(" ", suckTriggerList);
+                await pipette.QueryCommandAsync(cmd);
             }
 
             #endregion
@@ -662,14 +661,14 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
             #region SetLiquid Dispenser 分液---校准曲线
             Logger.LogInformation($"设置分液校准点开始..");
             cmd = "";
-            var tmdList = _drainageCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
+            var drainageCurveList = _drainageCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
             if (new[] { 0, 2 }.Contains(LiquidConfig.DrainageMode))
-                tmdList = _suckCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
+                drainageCurveList = _suckCalibrationCurveItemList.Where(x => x.CurveType == CurveType.Volume && x.Volume > 0).OrderBy(x => x.PointNum).Select(x => $"{x.Volume.PadLeft(5)} {x.Value.PadLeft(5)}").ToList();
 
-            if (tmdList.Count >= 8)
+            if (drainageCurveList.Count >= 8)
             {
-                cmd = "GHgh" + liquidCode + "cl" + string.Join(" ", tmdList);
-                var r = await pipette.QueryCommandAsync(cmd);
+                cmd = "GHgh" + liquidCode + "cl" + string.Join(" ", drainageCurveList);
+                await pipette.QueryCommandAsync(cmd);
             }
 
             #endregion
@@ -681,26 +680,26 @@ public sealed class DeviceItemViewModel : ViewModelBaseEx
             cmd = "";
 
 
-            var tmdList1 = new List<string>();
+            var drainageTriggerList = new List<string>();
             foreach (var group in _drainageCalibrationCurveItemList.OrderBy(x => x.PointNum).GroupBy(x => x.PointNum))
             {
-                tmdList1.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Clot)?.Value.PadLeft(4));
-                tmdList1.Add(group.FirstOrDefault(x => x.CurveType == CurveType.AirBubble)?.Value.PadLeft(4));
+                drainageTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Clot)?.Value.PadLeft(4));
+                drainageTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.AirBubble)?.Value.PadLeft(4));
 
                 if (group.Key <= 8)
-                    tmdList1.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Other)?.Value.PadLeft(1));
+                    drainageTriggerList.Add(group.FirstOrDefault(x => x.CurveType == CurveType.Other)?.Value.PadLeft(1));
             }
 
-            if (tmdList1.Count >= 8)
+            if (drainageTriggerList.Count >= 8)
             {
-                cmd = "GVgp" + liquidCode + "ww" + string.Join(" ", tmdList1);
-                var r = await pipette.QueryCommandAsync(cmd);
+                cmd = "GVgp" + liquidCode + "ww" + string.Join(" ", drainageTriggerList);
+                await pipette.QueryCommandAsync(cmd);
             }
 
             #endregion
         }
     }
-     
+
     private Task OnCustomParameter(string arg)
     {
         if (arg == "CommandLine")
