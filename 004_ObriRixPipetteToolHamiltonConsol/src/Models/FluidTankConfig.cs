@@ -45,16 +45,14 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
 
         public string GetQueryLine()
         {
-            var line = $"GBge{PadLeft(Code, 2)}";
-            return line;
+            return $"GBge{PadLeft(Code, 2)}";
         }
 
         public string GetCommandLine()
         {
             // Tag order here sets the device field order, so a new field needs its tag, a PadLeft
             // width and a MaxLength added together.
-            var line = $"GCge{PadLeft(Code, 2)}cb{PadLeft(cb, 3)}bg{PadLeft(bg, 4)}gx{PadLeft(gx, 5)}ce{PadLeft(ce, 4)}ie{PadLeft(ie, 4)}yq{PadLeft(yq, 4)}yr{PadLeft(yr, 4)}ch{PadLeft(ch, 4)}ci{PadLeft(ci, 4)}";
-            return line;
+            return $"GCge{PadLeft(Code, 2)}cb{PadLeft(cb, 3)}bg{PadLeft(bg, 4)}gx{PadLeft(gx, 5)}ce{PadLeft(ce, 4)}ie{PadLeft(ie, 4)}yq{PadLeft(yq, 4)}yr{PadLeft(yr, 4)}ch{PadLeft(ch, 4)}ci{PadLeft(ci, 4)}";
         }
     }
 }

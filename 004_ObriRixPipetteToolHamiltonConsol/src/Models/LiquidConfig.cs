@@ -128,33 +128,33 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
             {
                 // Splitting on both spaces and uu turns a string like GLlq05uu1 2 300 into GLlq05,
                 // 1, 2, 300 and so on.
-                var p = arg.Split(new string[] { " ", "uu" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                if (p.Count > 20)
+                var parts = arg.Split(new string[] { " ", "uu" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (parts.Count > 20)
                 {
-                    // Drops the leading prefix-and-code part, so p[0] is Filtered; Code is never
+                    // Drops the leading prefix-and-code part, so parts[0] is Filtered; Code is never
                     // read back from the reply.
-                    p.RemoveAt(0);
-                    Filtered = int.Parse(p[0]);
-                    SuckMode = int.Parse(p[1]);
-                    SuckSpeed = int.Parse(p[2]);
-                    SuckMoreVolume = int.Parse(p[3]);
-                    SuckMoveAirVolume = int.Parse(p[4]);
-                    ClearAirVolume = int.Parse(p[5]);
-                    MoveSpeed = int.Parse(p[6]);
-                    SuckKeepTime = int.Parse(p[7]);
-                    LiquidExplorationMode = int.Parse(p[8]);
-                    Clld = int.Parse(p[9]);
-                    Plld = int.Parse(p[10]);
-                    DripProof = int.Parse(p[11]);
-                    DrainageMode = int.Parse(p[12]);
-                    DrainageSpeed = int.Parse(p[13]);
-                    DrainageStopSpeed = int.Parse(p[14]);
-                    DrainageStopAirVol = int.Parse(p[15]);
-                    TransportVolume = int.Parse(p[16]);
-                    Acceleration = int.Parse(p[17]);
-                    SwapSpeed = int.Parse(p[18]);
-                    DrainageKeepTime = int.Parse(p[19]);
-                    FlowRateTransportVolume = int.Parse(p[20]);
+                    parts.RemoveAt(0);
+                    Filtered = int.Parse(parts[0]);
+                    SuckMode = int.Parse(parts[1]);
+                    SuckSpeed = int.Parse(parts[2]);
+                    SuckMoreVolume = int.Parse(parts[3]);
+                    SuckMoveAirVolume = int.Parse(parts[4]);
+                    ClearAirVolume = int.Parse(parts[5]);
+                    MoveSpeed = int.Parse(parts[6]);
+                    SuckKeepTime = int.Parse(parts[7]);
+                    LiquidExplorationMode = int.Parse(parts[8]);
+                    Clld = int.Parse(parts[9]);
+                    Plld = int.Parse(parts[10]);
+                    DripProof = int.Parse(parts[11]);
+                    DrainageMode = int.Parse(parts[12]);
+                    DrainageSpeed = int.Parse(parts[13]);
+                    DrainageStopSpeed = int.Parse(parts[14]);
+                    DrainageStopAirVol = int.Parse(parts[15]);
+                    TransportVolume = int.Parse(parts[16]);
+                    Acceleration = int.Parse(parts[17]);
+                    SwapSpeed = int.Parse(parts[18]);
+                    DrainageKeepTime = int.Parse(parts[19]);
+                    FlowRateTransportVolume = int.Parse(parts[20]);
                     // An empty property name tells bindings that every property may have changed,
                     // so one notification covers all fields.
                     OnPropertyChanged(string.Empty);
@@ -172,13 +172,11 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
 
         public string GetQueryLine()
         {
-            var line = $"GMlq{Code.PadLeft(2)}";
-            return line;
+            return $"GMlq{Code.PadLeft(2)}";
         }
 
         public string GetCommandLine()
         {
-            var line = "";
             #region 使用反射获取类成员
 
             // Collects each property that has a StringLength attribute and skips those without
@@ -187,13 +185,13 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
             PropertyInfo[] properties = this.GetType().GetProperties();
             foreach (PropertyInfo item in properties)
             {
-                var res = Attribute.GetCustomAttribute(item, typeof(StringLengthAttribute)) as StringLengthAttribute;
-                if (res == null)
+                var stringLength = Attribute.GetCustomAttribute(item, typeof(StringLengthAttribute)) as StringLengthAttribute;
+                if (stringLength == null)
                 {
                     continue;
                 }
 
-                dicts.Add(item, res);
+                dicts.Add(item, stringLength);
             }
 
             List<string> values = new List<string>();
@@ -204,9 +202,9 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
             foreach (var item in dicts.Where(x => x.Value.MinimumLength > 2).OrderBy(x => x.Value.MinimumLength))
             {
                 int maxLength = item.Value.MaximumLength;
-                int testValue = (int)item.Key.GetValue(this);
+                int fieldValue = (int)item.Key.GetValue(this);
 
-                var value = PadLeft(testValue, maxLength);
+                var value = PadLeft(fieldValue, maxLength);
                 values.Add(value);
             }
 
@@ -215,9 +213,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
 
             // Filtered follows uu unpadded, then one space and the padded values joined by single
             // spaces, the layout SetValue splits apart.
-            line = $"GLlq{Code.PadLeft(2)}uu{Filtered} {string.Join(" ", values)}";
-
-            return line;
+            return $"GLlq{Code.PadLeft(2)}uu{Filtered} {string.Join(" ", values)}";
         }
     }
 

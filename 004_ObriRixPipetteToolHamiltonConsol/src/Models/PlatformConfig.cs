@@ -33,14 +33,12 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Models
 
         public string GetQueryLine()
         {
-            var line = $"GRgo{PadLeft(Code, 2)}";
-            return line;
+            return $"GRgo{PadLeft(Code, 2)}";
         }
 
         public string GetCommandLine()
         {
-            var line = $"GOgo{PadLeft(Code, 2)}te{PadLeft(Te, 4)}tm{PadLeft(Tm, 4)}tr{PadLeft(Tr, 4)}";
-            return line;
+            return $"GOgo{PadLeft(Code, 2)}te{PadLeft(Te, 4)}tm{PadLeft(Tm, 4)}tr{PadLeft(Tr, 4)}";
         }
     }
 }

@@ -12,8 +12,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Views
         {
             InitializeComponent();
 
-            var vml = new ViewModelLocator();
-            this.DataContext = vml.DeviceVM;
+            this.DataContext = new ViewModelLocator().DeviceVM;
         }
     }
 }

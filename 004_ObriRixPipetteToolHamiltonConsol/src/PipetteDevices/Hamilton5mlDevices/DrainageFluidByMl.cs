@@ -61,20 +61,18 @@ public class DrainageFluidByMl : DrainageFluidBase
 
             if (attr is not null)
             {
-                double b = attr.Maximum;
-                string bs = "0";
-                while (b * 0.1 >= 1)
+                double maximum = attr.Maximum;
+                string format = "0";
+                while (maximum * 0.1 >= 1)
                 {
-                    b *= 0.1;
-                    bs += "0";
+                    maximum *= 0.1;
+                    format += "0";
                 }
 
-                commandList.Add($"{property.Name.Trim('_')}{value.ToString(bs)}");
+                commandList.Add($"{property.Name.Trim('_')}{value.ToString(format)}");
             }
         }
 
-        string cmd = string.Join("", commandList);
-
-        return cmd;
+        return string.Join("", commandList);
     }
 }

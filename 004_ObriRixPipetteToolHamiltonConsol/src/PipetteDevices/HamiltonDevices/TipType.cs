@@ -17,8 +17,8 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices
         private string GetDescr()
         {
             var volumeStr = ((int)Volume).ToString() + "μL";
-            var shapeStr = (Shape).ToString();
-            var filtered =IsFiltered?"有滤芯":"无滤芯";
+            var shapeStr = Shape.ToString();
+            var filtered = IsFiltered ? "有滤芯" : "无滤芯";
             return $"{volumeStr} / {shapeStr} / {filtered}";
         }
     }
