@@ -5,7 +5,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.Helpers
 {
     public enum DeviceType
     {
-        Type1ML=1,
+        Type1ML = 1,
         Type5ML = 2,
     }
 }

@@ -27,7 +27,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices
         }
         public IDictionary<int, string> LoadErrorInfoDictionary()
         {
-            IDictionary<int, string> list = new Dictionary<int, string>()
+            return new Dictionary<int, string>()
             {
                 {0,"执行成功" },
                 {20,"硬件问题，请联系Hamilton" },
@@ -70,7 +70,6 @@ namespace ObriRix.PipetteTool.HamiltonConsole.PipetteDevices.HamiltonDevices
                 {84,"分配过程中检测到气泡" },
                 {85,"未与数字电平通信上，硬件问题，请联系Hamilton" }
             };
-            return list;
         }
     }
 }
