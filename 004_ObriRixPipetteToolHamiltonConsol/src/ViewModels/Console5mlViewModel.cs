@@ -182,7 +182,7 @@ namespace ObriRix.PipetteTool.HamiltonConsole.ViewModels
                 if (name == "CmdCode") continue;
                 uint val = uint.Parse(pi.GetValue(obj).ToString());
                 var numericAttributes = pi.GetCustomAttributes(true).OfType<NumericAttribute>();
-                var numericAttribute = pi.GetCustomAttributes(true).OfType<NumericAttribute>().First();
+                var numericAttribute = numericAttributes.First();
                 if (numericAttributes.Count() > 1)
                     numericAttribute = numericAttributes.First(x => x.Name == attributeName.ToUpper());
                 paramList.Add(new ParamEntity
